@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Characters
+{
+    public enum CharacterClass : byte
+    {
+        Beginner = 0,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace REDLib.Mathematics
+{
+    public static class Mathd
+    {
+        public static readonly Random Rnd = new Random();
+    }
+}
