@@ -68,8 +68,6 @@ namespace REDLib.Collections
         /// </summary>
         public FastList<T> Take(int count) => new FastList<T>(Items.Take(count));
 
-        public T First(Func<T, bool> predicate) => Items.FirstOrDefault(predicate);
-
         public T[] ToArray()
         {
             lock (SyncRoot)

@@ -41,6 +41,11 @@ namespace REDLib.Networking
         public long LastPing { get; set; }
         public bool IsConnected { get; private set; }
 
+        /// <summary>
+        /// True once the seed has set the table index for what this side sends.
+        /// </summary>
+        public bool Encrypts => SendIndex >= 0;
+
         private Client(TcpClient socket, bool decryptsReceived)
         {
             Socket = socket;

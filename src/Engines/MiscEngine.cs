@@ -56,7 +56,7 @@ namespace WorldManagerServer.Engines
                 // ping table.
                 if (now - client.LastPing >= 15000)
                 {
-                    Debugging.Log.Warn($"Disconnecting {client.Character.Name} due to a ping timeout");
+                    REDLib.Debugging.Log.Warn($"Disconnecting {client.WMCharacter?.Name} due to a ping timeout");
                     PingService.GetClientsToPing().Remove(client);
                     client.Disconnect();
                     continue;

@@ -26,8 +26,6 @@ namespace WorldManagerServer.Logic
                 return;
             }
 
-            // Uses local time here, while Confirm stamps LastRegisterDate with UTC, so the 24-hour
-            // gap shifts by the server's UTC offset.
             if ((DateTime.Now - apprentice.HolyPromiseMember.LastRegisterDate).TotalHours < 24)
             {
                 new PROTO_NC_HOLY_PROMISE_SET_UP_ACK(5968)
@@ -126,10 +124,8 @@ namespace WorldManagerServer.Logic
             // Links both sides in memory after the service call, so a rejected result leaves the
             // in-memory pairing untouched.
             master.HolyPromiseMember.Apprentices.Add(apprentice);
-            // Goes through apprentice.Character, so this line requires the apprentice's character
-            // object to be set.
-            apprentice.Character.HolyPromiseMember.Master = master.HolyPromiseMember;
-            apprentice.LastRegisterDate = DateTime.UtcNow;
+            apprentice.Master = master.HolyPromiseMember;
+            apprentice.LastRegisterDate = DateTime.Now;
 
             if (apprentice.IsOnline)
             {

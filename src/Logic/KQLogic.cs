@@ -1,3 +1,4 @@
+using System.Linq;
 using REDLib.Extensions;
 using REDLib.GameObjects.Characters;
 using REDLib.KQ;
@@ -38,7 +39,7 @@ namespace WorldManagerServer.Logic
             // packets of 112, 112 and 26.
             while (instanceCount > 0)
             {
-                var subList = kqs.Take(112);
+                var subList = kqs.Skip(kqs.Count - instanceCount).ToFastList().Take(112);
                 instanceCount -= subList.Count;
 
                 new PROTO_NC_KQ_LIST_ADD_ACK(subList)

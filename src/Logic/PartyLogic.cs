@@ -8,6 +8,7 @@ using REDLib.Party;
 using REDLib.Sources;
 using System.Collections.Generic;
 using WorldManagerServer.Services;
+using Networking = REDLib.Networking;
 
 namespace WorldManagerServer.Logic
 {

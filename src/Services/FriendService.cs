@@ -79,10 +79,9 @@ namespace WorldManagerServer.Services
             cmd.AddParameter("nFriendNo", friendCharNo);
             using (var result = cmd.RunReader())
             {
-              // An empty result stops the whole loop, so friends after this one in reverse order
-              // are not loaded.
+              // An empty result skips this friend; the ones after it are still loaded.
               if (!result.HasRows)
-                break;
+                continue;
 
               while (result.Read())
               {
@@ -230,9 +229,8 @@ namespace WorldManagerServer.Services
           if ( lastFriendPoint == default(DateTime) || ( ( DateTime.Now - timeAdded ).TotalDays <= 1.0d ) )
             continue;
 
-          // Compares only the day of month, so a last point on the 5th of one month and a login on
-          // the 5th of the next gives no point; any other day gives one per login day.
-          if ( DateTime.Now.Day != lastFriendPoint.Day )
+          // One point per calendar day.
+          if ( DateTime.Now.Date != lastFriendPoint.Date )
           {
             character.LastFriendPoint[f] = DateTime.Now;
 

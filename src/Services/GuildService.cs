@@ -1,6 +1,7 @@
 using REDLib;
 using REDLib.SQL;
 using System.Collections.Generic;
+using System.Linq;
 using WorldManagerServer.Engines;
 using REDLib.Guild;
 using REDLib.GameObjects.Characters;
@@ -217,7 +218,7 @@ namespace WorldManagerServer.Services
                         var guildAcademy = new GuildAcademy
                         {
                             Guild = guild,
-                            Master = guild.Members.First(m => m.CharNo == reader.GetInt32(1)) ?? guild.Master,
+                            Master = guild.Members.FirstOrDefault(m => m.CharNo == reader.GetInt32(1)) ?? guild.Master,
                             MaxMembers = (ushort)reader.GetInt16(2),
                             Rank = 1,
                             Points = reader.GetInt32(4),
@@ -701,13 +702,13 @@ namespace WorldManagerServer.Services
         internal static void SendAcademyMembers(GuildAcademy guildAcademy, WMCharacter character)
         {
             for (int i = 0; i < guildAcademy.Members.Count; i += 38)
-                new PROTO_NC_GUILD_ACADEMY_MEMBER_LIST_ACK(guildAcademy, i, i + Math.Min(38, guildAcademy.Members.Count)).Send(character);
+                new PROTO_NC_GUILD_ACADEMY_MEMBER_LIST_ACK(guildAcademy, i, Math.Min(i + 38, guildAcademy.Members.Count)).Send(character);
         }
 
         internal static void SendGuildMembers(Guild guild, WMCharacter character)
         {
             for (int i = 0; i < guild.Members.Count; i += 38)
-                new PROTO_NC_GUILD_MEMBER_LIST_ACK(guild, i, i + Math.Min(38, guild.Members.Count)).Send(character);
+                new PROTO_NC_GUILD_MEMBER_LIST_ACK(guild, i, Math.Min(i + 38, guild.Members.Count)).Send(character);
         }
 
         internal static void SendName(int nNo, WMCharacter character)
@@ -926,7 +927,7 @@ namespace WorldManagerServer.Services
         /// Sends guild state to a character entering the world. The character's own guild and
         /// academy commands go first, then the member lists, then the broadcasts to others.
         /// </summary>
-        internal static void Login(WMCharacter character, bool fromJoin = false)
+        internal static void Login(WMCharacter character, bool notify = false)
         {
             if (character.GuildNo <= 0)
                 return;
@@ -941,7 +942,7 @@ namespace WorldManagerServer.Services
 
                 // The logon notice goes out only on the first login or right after joining. The
                 // map update is broadcast every time.
-                if (!character.HasLoggedIn || fromJoin)
+                if (!character.HasLoggedIn || notify)
                     new PROTO_NC_GUILD_ACADEMY_MEMBER_LOGON_CMD(character.GuildAcademyMember).Broadcast(character.GuildAcademy, true);
 
                 new PROTO_NC_GUILD_ACADEMY_MEMBER_MAP_CMD(character.GuildAcademyMember).Broadcast(character.GuildAcademy, true);
@@ -956,7 +957,7 @@ namespace WorldManagerServer.Services
                 new PROTO_NC_GUILD_WAR_LIST_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_WAR_LIST_ACK, character.Guild).Send(character);
                 new PROTO_NC_GUILD_EMBLEM_INFO_CMD(character.Guild).Send(character);
 
-                if (!character.HasLoggedIn || fromJoin)
+                if (!character.HasLoggedIn || notify)
                     new PROTO_NC_GUILD_MEMBER_LOGON_CMD(character.GuildMember).Broadcast(character.Guild, false);
 
                 new PROTO_NC_GUILD_MEMBER_MAP_CMD(character.GuildMember).Broadcast(character.Guild, false);

@@ -51,7 +51,7 @@ namespace WorldManagerServer.Services
                 return;
 
             kingdomQuest.IsStarting = true;
-            string announcement = Program.MsgWorldManager[1].StdFormat (kingdomQuest.KQ.Title, 10);
+            string announcement = Program.MsgWorldManager[2].StdFormat (kingdomQuest.KQ.Title, 10);
             new PROTO_NC_KQ_NOTIFY_CMD ((byte) (announcement.Length), announcement).Broadcast (kingdomQuest);
 
             kingdomQuest.Status = KQStatus.Countdown;

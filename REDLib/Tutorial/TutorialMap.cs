@@ -1,0 +1,7 @@
+namespace REDLib.Tutorial
+{
+    public class TutorialMap
+    {
+        public string MapIndx { get; set; }
+    }
+}
