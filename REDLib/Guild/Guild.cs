@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using REDLib.Collections;
 using REDLib.GameObjects.Characters;
 
@@ -38,7 +39,7 @@ namespace REDLib.Guild
         public FastList<GuildHistoryEvent> History { get; set; } = new FastList<GuildHistoryEvent>();
         public GuildAcademy GuildAcademy { get; set; }
 
-        public GuildMember Master => Members.First(m => m.Grade == GuildMemberGrade.MASTER);
+        public GuildMember Master => Members.FirstOrDefault(m => m.Grade == GuildMemberGrade.MASTER);
 
         public void ToMembers(Action<GuildMember> action)
         {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using REDLib.Collections;
 using REDLib.Enums;
+using REDLib.Extensions;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Items;
 using REDLib.KQ;

@@ -1,6 +1,5 @@
 using REDLib.Networking.Messages;
 using REDLib.Networking.Messages.Structures;
-using REDLib.Networking.Messages.Structures.AddOn;
 using REDLib.Networking.Messages.Structures.Char;
 using WorldManagerServer.Internal;
 using WorldManagerServer.Logic;

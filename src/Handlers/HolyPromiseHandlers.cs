@@ -1,17 +1,10 @@
 using REDLib.Networking;
 using REDLib.Networking.Messages;
-using REDLib.Networking.Messages.Structures.AddOn;
 using REDLib.Networking.Messages.Structures.Char;
-using REDLib.Networking.Messages.Structures.Fury;
 using REDLib.Networking.Messages.Structures.HolyPromise;
-using REDLib.Networking.Messages.Structures.Quest;
-using REDLib.Networking.Messages.Structures.Social;
 using REDLib.Sources;
-using REDLib.Sources.CsvModels;
-using REDLib.Tasks;
 using WorldManagerServer.Internal;
 using WorldManagerServer.Logic;
-using WorldManagerServer.Providers;
 
 namespace WorldManagerServer.Handlers
 {

@@ -1,6 +1,4 @@
 using REDLib.GameObjects.Characters;
-using REDLib.GameObjects.DataTables;
-using REDLib.GameObjects.UObjects.Inventory.ItemLinks;
 using REDLib.Local;
 using REDLib.Networking;
 using REDLib.Networking.Messages.Structures.Local;

@@ -1,9 +1,7 @@
 using REDLib.Local;
-using REDLib.Logging;
 using REDLib.Networking;
 using REDLib.Networking.Messages.Structures;
 using REDLib.Networking.Messages.Structures.Local;
-using REDLib.Source;
 using REDLib.Sources;
 using WorldManagerServer.Services;
 
