@@ -13,7 +13,7 @@ namespace REDLib.Networking.Messages.Structures.Friend
         {
             message.Write(friend?.Name, 20);
             message.Write((byte)(friend?.Class ?? 0));
-            message.Write(friend?.Level ?? 0);
+            message.Write((byte)(friend?.Level ?? 0));
             message.Write(friend?.MapIndx, 12);
             message.Write(friend?.IsOnline ?? false);
             message.Write(friend?.IsInParty ?? false);
