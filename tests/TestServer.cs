@@ -18,10 +18,11 @@ namespace WorldManagerServer.Tests
     public static class TestServer
     {
         public const string ODBC = "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=wm;Uid=wm;Pwd=wm;";
-        public const int ZonePort = 19110, ClientPort = 19111, LoginPort = 19010;
+        // WM_TEST_PORT_BASE lets runs side by side use their own ports.
+        private static readonly int PortBase = int.TryParse(Environment.GetEnvironmentVariable("WM_TEST_PORT_BASE"), out var portBase) ? portBase : 19000;
+        public static readonly int ZonePort = PortBase + 110, ClientPort = PortBase + 111, LoginPort = PortBase + 10;
         public static readonly Peer Login, Zone0, Zone1;
         public static readonly OdbcConnection Db = new OdbcConnection(ODBC);
-        private static readonly ManualResetEvent Accepted = new ManualResetEvent(false);
 
         static TestServer()
         {
@@ -29,10 +30,12 @@ namespace WorldManagerServer.Tests
             var settings = Path.Combine(Path.GetTempPath(), $"wm-test-{Environment.ProcessId}.ini");
             File.WriteAllText(settings, $"ListenHost=127.0.0.1\nZonePort={ZonePort}\nClientPort={ClientPort}\nLoginHost=127.0.0.1\nLoginPort={LoginPort}\n" +
                 $"WorldNo=0\nWorldName=TestWorld\nODBC={ODBC}\nDataFolder={Path.Combine(AppContext.BaseDirectory, "Data")}\n");
+            // Locals only: the listener's thread must not wait on this type's initializer.
             Peer login = null;
-            Client.Listen("127.0.0.1", LoginPort, client => { login = Peer.Accepted(client); Accepted.Set(); });
+            var accepted = new ManualResetEvent(false);
+            Client.Listen("127.0.0.1", LoginPort, client => { login = Peer.Accepted(client); accepted.Set(); });
             new Thread(() => Program.Main(new[] { settings })) { IsBackground = true }.Start();
-            Assert.True(Accepted.WaitOne(30000), "the server did not connect to the login server");
+            Assert.True(accepted.WaitOne(30000), "the server did not connect to the login server");
             Login = login;
             Login.Expect(NETCOMMAND.NC_LOCAL_REGISTERWORLD_REQ, 30000);
             Login.Send(NETCOMMAND.NC_LOCAL_REGISTERWORLD_ACK, true);
