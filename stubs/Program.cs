@@ -133,6 +133,9 @@ namespace Stubs
                 msg.Client.SetEncryptionTableIndex(BitConverter.ToUInt16(payload, 0));
                 Seeded.Set();
             }
+            // A game client answers the server's heartbeat, or it is disconnected.
+            if (msg.Command == NETCOMMAND.NC_MISC_HEARTBEAT_REQ)
+                new ProtocolMessage(NETCOMMAND.NC_MISC_HEARTBEAT_ACK).Send(msg.Client);
         }
 
         private static void LoginReceived(Client from, NetworkMessage msg)

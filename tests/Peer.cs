@@ -21,7 +21,7 @@ namespace WorldManagerServer.Tests
         public static Peer Connect(int port)
         {
             var peer = new Peer();
-            peer.Client = Client.Connect("127.0.0.1", port, peer.Inbox.Add);
+            peer.Client = Client.Connect("127.0.0.1", port, peer.Receive);
             peer.Client.SetEncryptionTableIndex(peer.Expect(NETCOMMAND.NC_MISC_SEED_ACK).ReadUInt16());
             return peer;
         }
@@ -31,6 +31,15 @@ namespace WorldManagerServer.Tests
             var peer = new Peer { Client = client };
             client.Received = peer.Inbox.Add;
             return peer;
+        }
+
+        private void Receive(NetworkMessage msg)
+        {
+            // Answered as a game client does, so a long test is not dropped for a ping timeout.
+            if (msg.Command == NETCOMMAND.NC_MISC_HEARTBEAT_REQ)
+                new ProtocolMessage(NETCOMMAND.NC_MISC_HEARTBEAT_ACK).Send(msg.Client);
+            else
+                Inbox.Add(msg);
         }
 
         /// <summary>
