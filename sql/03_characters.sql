@@ -152,11 +152,3 @@ BEGIN
     nRet := 0;
 END $$;
 
-CREATE OR REPLACE FUNCTION p_Char_GetShortcuts(_nCharNo bigint)
-RETURNS TABLE (nIndex int, nFlag int, nInfo int)
-LANGUAGE plpgsql AS $$
-#variable_conflict use_column
-BEGIN
-    RETURN QUERY SELECT s.nIndex, s.nFlag, s.nInfo FROM char_shortcuts s WHERE s.nCharNo = _nCharNo
-        ORDER BY s.nIndex;
-END $$;

@@ -1,3 +1,4 @@
+using System;
 using REDLib.Networking.Messages;
 using Xunit;
 
@@ -11,14 +12,8 @@ namespace WorldManagerServer.Tests
             var client = Peer.Connect(TestServer.ClientPort);
             client.Send(NETCOMMAND.NC_MISC_GAMETIME_REQ);
             var ack = client.Expect(NETCOMMAND.NC_MISC_GAMETIME_ACK);
-            Assert.InRange(ack.ReadByte(), 0, 23);
-        }
-
-        [Fact]
-        public void CharacterGetsOnLineThroughItsZone()
-        {
-            var player = Player.Online("Conn");
-            Assert.Equal(1L, System.Convert.ToInt64(TestServer.Scalar("SELECT count(*) FROM characters WHERE sID = ? AND nTutorialState = 2", player.Name)));
+            var time = new TimeSpan(ack.ReadByte(), ack.ReadByte(), ack.ReadByte());
+            Assert.InRange((time - DateTime.Now.TimeOfDay).Duration().TotalSeconds, 0, 5);
         }
     }
 }

@@ -55,7 +55,8 @@ namespace WorldManagerServer.Services
                                     });
                                 }
 
-                                HolyPromiseMembers[reader.GetString (5)].Apprentices.Add (character.HolyPromiseMember);
+                                if (!HolyPromiseMembers[reader.GetString (5)].Apprentices.Contains (character.HolyPromiseMember))
+                                    HolyPromiseMembers[reader.GetString (5)].Apprentices.Add (character.HolyPromiseMember);
                                 character.HolyPromiseMember.Master = HolyPromiseMembers[reader.GetString (5)];
                             }
                         }
@@ -80,7 +81,8 @@ namespace WorldManagerServer.Services
                                 } );
                             }
 
-                            character.HolyPromiseMember.Apprentices.Add (HolyPromiseMembers[reader.GetString (5)]);
+                            if (!character.HolyPromiseMember.Apprentices.Contains (HolyPromiseMembers[reader.GetString (5)]))
+                                character.HolyPromiseMember.Apprentices.Add (HolyPromiseMembers[reader.GetString (5)]);
                         }
                     }
                 }
