@@ -39,6 +39,7 @@ namespace WorldManagerServer.Services
         internal static void Reschedule (REDLib.KQ.KingdomQuestInstance kingdomQuest) {
             REDLib.KQ.KingdomQuestInstance old;
             KQEngine.Instances.Remove (kingdomQuest.Handle, out old);
+            kingdomQuest.Joined.ForEach (c => { c.KQ = null; c.KQHandle = -1; });
 
             kingdomQuest.KQ.StartTime = kingdomQuest.KQ.StartTime.AddMinutes (kingdomQuest.KQ.NextStartDelay);
             KingdomQuestInstance instance = Schedule (kingdomQuest.KQ);
