@@ -16,7 +16,7 @@ namespace WorldManagerServer.Tests
 
             b.Send(NC_USER_NORMALLOGOUT_CMD, (byte)0);
             Assert.Equal(b.Name, a.Expect(NC_FRIEND_LOGOUT_CMD).ReadString(20));
-            Relogin(b);
+            b.Relogin();
             var list = b.Expect(NC_FRIEND_LIST_CMD);
             Assert.Equal(1, list.ReadUInt16());
             Entry(list, a.Name);
@@ -66,9 +66,9 @@ namespace WorldManagerServer.Tests
             var p = Player.Online("FrdPts");
             TestServer.Zone0.Send(NC_LOCAL_UES_FRIEND_POINT_REQ, p.Name, 20);
             TestServer.Zone0.ExpectNone(NC_LOCAL_UES_FRIEND_POINT_ACK);
-            Logout(p);
+            p.Logout();
             TestServer.Scalar("UPDATE characters SET nFriendPoint = 25 WHERE sID = ?", p.Name);
-            Relogin(p);
+            p.Relogin();
             TestServer.Zone0.Send(NC_LOCAL_UES_FRIEND_POINT_REQ, p.Name, 20);
             var ack = TestServer.Zone0.Expect(NC_LOCAL_UES_FRIEND_POINT_ACK);
             Assert.Equal(p.Name, ack.ReadString(20));
@@ -84,15 +84,15 @@ namespace WorldManagerServer.Tests
         {
             Player a = Player.Online("FrdDayA"), b = Player.Online("FrdDayB");
             Befriend(a, b);
-            Logout(b);
+            b.Logout();
             Age(a);
             Assert.Equal("0/1", Points(b));
-            Relogin(b);
+            b.Relogin();
             Assert.Equal(1, b.Expect(NC_FRIEND_GET_DIFF_FRIEND_POINT_CMD).ReadUInt16());
             Assert.Equal("1/0", Points(b));
             Age(a);
-            Logout(a);
-            Relogin(a);
+            a.Logout();
+            a.Relogin();
             b.Send(NC_FRIEND_POINT_REQ);
             Assert.Equal(2, b.Expect(NC_FRIEND_POINT_ACK).ReadUInt16());
         }
@@ -111,9 +111,9 @@ namespace WorldManagerServer.Tests
         // dates a's friendships a month back while it is off line
         private static void Age(Player a)
         {
-            Logout(a);
+            a.Logout();
             TestServer.Scalar("UPDATE friends SET dAdded = localtimestamp - interval '1 month', dLastFriendPoint = localtimestamp - interval '1 month' WHERE nCharNo = (SELECT nCharNo FROM characters WHERE sID = ?)", a.Name);
-            Relogin(a);
+            a.Relogin();
         }
 
         private static void Entry(NetworkMessage msg, string name)
@@ -145,19 +145,5 @@ namespace WorldManagerServer.Tests
             "(SELECT nCharNo FROM characters WHERE sID IN (?, ?)) AND nFriendCharNo IN (SELECT nCharNo FROM characters WHERE sID IN (?, ?))", a.Name, b.Name, a.Name, b.Name));
 
         private static string Points(Player p) => (string)TestServer.Scalar("SELECT nFriendPoint || '/' || nFriendPointPending FROM characters WHERE sID = ?", p.Name);
-
-        // the game time reply comes after the logout is done
-        private static void Logout(Player p)
-        {
-            p.Send(NC_USER_NORMALLOGOUT_CMD, (byte)0);
-            p.Send(NC_MISC_GAMETIME_REQ);
-            p.Expect(NC_MISC_GAMETIME_ACK);
-        }
-
-        private static void Relogin(Player p)
-        {
-            p.Send(NC_CHAR_LOGIN_REQ, (byte)0);
-            p.Expect(NC_CHAR_LOGIN_ACK);
-        }
     }
 }

@@ -24,13 +24,6 @@ namespace WorldManagerServer.Tests
         internal static object MasterOf(Player apprentice) => 
             TestServer.Scalar("SELECT sID FROM characters WHERE nCharNo = (SELECT nUpCharNo FROM holy_promise NATURAL JOIN characters WHERE sID = ?)", apprentice.Name);
 
-        static void Relogin(Player player)
-        {
-            player.Send(NC_USER_NORMALLOGOUT_CMD, (byte)0);
-            player.Send(NC_CHAR_LOGIN_REQ, (byte)0);
-            player.Expect(NC_CHAR_LOGIN_ACK);
-        }
-
         static long Money(Player master) => Convert.ToInt64(TestServer.Scalar("SELECT nPromiseMoney FROM characters WHERE sID = ?", master.Name));
 
         [Fact]
@@ -55,7 +48,8 @@ namespace WorldManagerServer.Tests
                 Thread.Sleep(50);
             Assert.Equal(100, Money(master));
             master.Expect(NC_HOLY_PROMISE_LIST_CMD);
-            Relogin(master);
+            master.Logout();
+            master.Relogin();
             Assert.Equal(master.Name, pupil.Expect(NC_HOLY_PROMISE_LOGOUT_CMD).ReadString(20));
             Assert.Equal(100, master.Expect(NC_HOLY_PROMISE_CLIENT_GET_REMAIN_MONEY_CMD).ReadInt64());
             Assert.Equal(0, Money(master));
@@ -122,7 +116,8 @@ namespace WorldManagerServer.Tests
             second.Expect(NC_HOLY_PROMISE_SET_UP_CONFIRM_REQ);
             Answer(second, late, true);
             Assert.Equal(5965, Code(late));
-            Relogin(second);
+            second.Logout();
+            second.Relogin();
             Ask(late, second.Name);
             Assert.Equal(5965, Code(late));
             second.Peer.ExpectNone(NC_HOLY_PROMISE_SET_UP_CONFIRM_REQ, 200);

@@ -38,7 +38,7 @@ namespace WorldManagerServer.Tests
 
             b.Send(NC_USER_NORMALLOGOUT_CMD, (byte)0);
             Assert.Equal(b.Name, a.Expect(NC_PARTY_LOGOUTINFO_CMD).ReadString(20));
-            Relogin(b);
+            b.Relogin();
             Members(b, 3);
             var info = c.Expect(NC_PARTY_LOGININFO_CMD);
             Assert.Equal((b.Name, 1, 1, true), (info.ReadString(20), info.ReadByte(), info.ReadByte(), info.ReadBoolean()));
@@ -145,12 +145,6 @@ namespace WorldManagerServer.Tests
                 if (msg.ReadString(20) == name)
                     return msg;
             }
-        }
-
-        private static void Relogin(Player p)
-        {
-            p.Send(NC_CHAR_LOGIN_REQ, (byte)0);
-            p.Expect(NC_CHAR_LOGIN_ACK);
         }
     }
 }

@@ -56,6 +56,22 @@ namespace WorldManagerServer.Tests
             Peer.Expect(NETCOMMAND.NC_CHAR_LOGIN_ACK);
         }
 
+        /// <summary>
+        /// Back at character select; the game time reply comes after the logout is handled.
+        /// </summary>
+        public void Logout()
+        {
+            Send(NETCOMMAND.NC_USER_NORMALLOGOUT_CMD, (byte)0);
+            Send(NETCOMMAND.NC_MISC_GAMETIME_REQ);
+            Expect(NETCOMMAND.NC_MISC_GAMETIME_ACK);
+        }
+
+        public void Relogin()
+        {
+            Send(NETCOMMAND.NC_CHAR_LOGIN_REQ, (byte)0);
+            Expect(NETCOMMAND.NC_CHAR_LOGIN_ACK);
+        }
+
         public void Send(NETCOMMAND command, params object[] fields) => Peer.Send(command, fields);
 
         public NetworkMessage Expect(NETCOMMAND command) => Peer.Expect(command);
