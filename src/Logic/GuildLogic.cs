@@ -476,7 +476,7 @@ namespace WorldManagerServer.Logic
             if (member == null)
                 return;
             
-            member.GuildAcademy.BanDates.Add(member.CharNo, DateTime.UtcNow);
+            member.GuildAcademy.BanDates[member.CharNo] = DateTime.UtcNow;
 
             GuildService.AddHistoryEvent(character.GuildAcademy, new GuildHistoryEvent(memberName, GuildHistoryEventType.AVanish));
             new PROTO_NC_GUILD_ACADEMY_MEMBER_VANISH_ACK(memberName, 6016).Send(character);
