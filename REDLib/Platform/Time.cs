@@ -1,14 +1,13 @@
-using System.Diagnostics;
+using System;
 
 namespace REDLib.Platform
 {
     public static class Time
     {
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
-
         /// <summary>
-        /// Monotonic milliseconds: the one clock for engines, pings, transfers and delayed actions.
+        /// Monotonic milliseconds since the machine started: the one clock for engines, pings,
+        /// transfers and delayed actions.
         /// </summary>
-        public static long Milliseconds() => Clock.ElapsedMilliseconds;
+        public static long Milliseconds() => Environment.TickCount64;
     }
 }
