@@ -118,8 +118,6 @@ namespace WorldManagerServer.Logic
             }
 
             character.ZoneHandle = zone;
-            character.Client = client;
-            client.WMCharacter = character;
 
             // Only the first entry of the session puts the character on line and loads its links.
             if (!character.HasLoggedIn)

@@ -53,6 +53,19 @@ namespace REDLib.Networking.Messages
         /// </summary>
         public void Write(DateTime value) => Writer.Write((int)Math.Clamp((value - DateTime.UnixEpoch).TotalSeconds, 0, int.MaxValue));
 
+        /// <summary>
+        /// A chat line as every chat request carries it: the sender's name, the text's length, the
+        /// text, then the item-link count and bytes.
+        /// </summary>
+        public void WriteChat(WMCharacter sender, byte textLength, string text, byte itemLinkDataCount, byte[] itemLinkData)
+        {
+            Write(sender.Name, 20);
+            Write(textLength);
+            Write(text, textLength);
+            Write(itemLinkDataCount);
+            Write(itemLinkData);
+        }
+
         public byte[] ToArray()
         {
             Writer.Flush();

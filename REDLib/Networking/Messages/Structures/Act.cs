@@ -7,11 +7,7 @@ namespace REDLib.Networking.Messages.Structures.Act
     {
         public PROTO_NC_ACT_WHISPER_CMD(WMCharacter sender, byte textLength, string text, byte itemLinkDataCount, byte[] itemLinkData) : base(NETCOMMAND.NC_ACT_WHISPER_CMD)
         {
-            Write(sender.Name, 20);
-            Write(textLength);
-            Write(text, textLength);
-            Write(itemLinkDataCount);
-            Write(itemLinkData);
+            WriteChat(sender, textLength, text, itemLinkDataCount, itemLinkData);
         }
     }
 

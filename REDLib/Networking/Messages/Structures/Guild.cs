@@ -21,16 +21,6 @@ namespace REDLib.Networking.Messages.Structures.Guild
             message.Write(member.IsOnline);
         }
 
-        // Chat text and item-link data in the order the chat request carries them.
-        public static void Chat(ProtocolMessage message, WMCharacter sender, byte textLength, string text, byte itemLinkDataCount, byte[] itemLinkData)
-        {
-            message.Write(sender.Name, 20);
-            message.Write(textLength);
-            message.Write(text, textLength);
-            message.Write(itemLinkDataCount);
-            message.Write(itemLinkData);
-        }
-
         public static void History(ProtocolMessage message, FastList<GuildHistoryEvent> events)
         {
             var list = events.ToArray();
@@ -62,7 +52,7 @@ namespace REDLib.Networking.Messages.Structures.Guild
     {
         public PROTO_NC_GUILD_CHAT_CMD(WMCharacter sender, byte textLength, string text, byte itemLinkDataCount, byte[] itemLinkData) : base(NETCOMMAND.NC_GUILD_CHAT_CMD)
         {
-            GuildFields.Chat(this, sender, textLength, text, itemLinkDataCount, itemLinkData);
+            WriteChat(sender, textLength, text, itemLinkDataCount, itemLinkData);
         }
     }
 

@@ -46,7 +46,7 @@ namespace REDLib.Networking.Messages.Structures.GuildAcademy
     {
         public PROTO_NC_GUILD_ACADEMY_CHAT_CMD(WMCharacter sender, byte textLength, string text, byte itemLinkDataCount, byte[] itemLinkData) : base(NETCOMMAND.NC_GUILD_ACADEMY_CHAT_CMD)
         {
-            GuildFields.Chat(this, sender, textLength, text, itemLinkDataCount, itemLinkData);
+            WriteChat(sender, textLength, text, itemLinkDataCount, itemLinkData);
         }
     }
 
