@@ -52,7 +52,7 @@ namespace WorldManagerServer.Tests
             var list = s.Expect(NC_GUILD_ACADEMY_MEMBER_LIST_ACK);
             Assert.Equal(1 + s.Name, list.ReadByte() + list.ReadString(20));
             Assert.Equal(s.Name, m.Expect(NC_GUILD_ACADEMY_MEMBER_LOGON_CMD).ReadString(20));
-            Zone(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, s.Name);
+            TestServer.Zone0.Expect(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, s.Name);
             Assert.Equal("8", Member("nJoinLevel", s.Name));
 
             Assert.Equal(6136, Chat(s));

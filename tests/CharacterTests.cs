@@ -32,13 +32,6 @@ namespace WorldManagerServer.Tests
         }
 
         // A shared peer's next message of the command whose first field is the value.
-        private static NetworkMessage ExpectFor(Peer peer, NETCOMMAND command, string value, int width)
-        {
-            for (var msg = peer.Expect(command); ; msg = peer.Expect(command))
-                if (msg.ReadString(width) == value)
-                    return msg;
-        }
-
         private static NetworkMessage Ask(Peer peer, NETCOMMAND request, NETCOMMAND reply)
         {
             peer.Send(request);
@@ -175,7 +168,7 @@ namespace WorldManagerServer.Tests
             var ack = Ask(p.Peer, NC_USER_WILL_WORLD_SELECT_REQ, NC_USER_WILL_WORLD_SELECT_ACK);
             ack.ReadUInt16();
             Assert.Equal(md5, ack.ReadString(64));
-            ExpectFor(TestServer.Login, NC_LOCAL_ADDTRANSFER_CMD, md5, 64);
+            TestServer.Login.Expect(NC_LOCAL_ADDTRANSFER_CMD, md5, 64);
         }
 
         [Fact]
@@ -236,7 +229,7 @@ namespace WorldManagerServer.Tests
             Assert.Equal(new byte[] { 0, 0 }, info.ReadBytes(2));
             Assert.Equal(50000, info.ReadInt64());
             p.Send(NC_CHAR_SET_STYLE_REQ, (byte)0, (byte)3, (byte)2, (byte)1);
-            Assert.Equal(45000, ExpectFor(TestServer.Zone0, NC_LOCAL_CHAR_SUB_MONEY_CMD, p.Name, 20).ReadInt64());
+            Assert.Equal(45000, TestServer.Zone0.Expect(NC_LOCAL_CHAR_SUB_MONEY_CMD, p.Name, 20).ReadInt64());
             Assert.Equal(0, p.Expect(NC_CHAR_SET_STYLE_ACK).ReadUInt16());
             TestServer.Zone0.Clear();
             p.Send(NC_CHAR_SET_STYLE_REQ, (byte)0, (byte)9, (byte)2, (byte)1);

@@ -9,12 +9,6 @@ namespace WorldManagerServer.Tests
     {
         internal static long Q(string sql, params object[] values) => Convert.ToInt64(TestServer.Scalar(sql, values));
 
-        internal static NetworkMessage Zone(NETCOMMAND command, string name)
-        {
-            var msg = TestServer.Zone0.Expect(command);
-            return msg.ReadString(20) == name ? msg : Zone(command, name);
-        }
-
         internal static ushort Make(Player maker, string guild)
         {
             maker.Send(NC_GUILD_MAKE_REQ, guild, 16, "pw", 12, (byte)0);
@@ -45,8 +39,8 @@ namespace WorldManagerServer.Tests
             var guild = "GJob" + Player.Run;
             Assert.Equal(3137, Make(a, guild));
             var no = (int)Q("SELECT nNo FROM guilds WHERE sName = ?", guild);
-            Assert.Equal(50000000L, Zone(NC_LOCAL_CHAR_SUB_MONEY_CMD, a.Name).ReadInt64());
-            Zone(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, a.Name);
+            Assert.Equal(50000000L, TestServer.Zone0.Expect(NC_LOCAL_CHAR_SUB_MONEY_CMD, a.Name).ReadInt64());
+            TestServer.Zone0.Expect(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, a.Name);
             Assert.Equal(a.Name, a.Expect(NC_GUILD_MEMBER_JOIN_CMD).ReadString(20));
 
             InviteAndJoin(a, b, guild);
@@ -61,7 +55,7 @@ namespace WorldManagerServer.Tests
             list.ReadBytes(16);
             Assert.Equal(b.Name, list.ReadString(20));
             Assert.Equal(b.Name, a.Expect(NC_GUILD_MEMBER_LOGON_CMD).ReadString(20));
-            Zone(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, b.Name);
+            TestServer.Zone0.Expect(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, b.Name);
 
             a.Send(NC_GUILD_MEMBER_GRADE_REQ, b.Name, 20, (byte)2);
             var grade = a.Expect(NC_GUILD_MEMBER_GRADE_ACK);
@@ -112,7 +106,7 @@ namespace WorldManagerServer.Tests
             b.Send(NC_GUILD_MEMBER_LEAVE_REQ);
             Assert.Equal(3137, b.Expect(NC_GUILD_MEMBER_LEAVE_ACK).ReadUInt16());
             Assert.Equal(b.Name, a.Expect(NC_GUILD_MEMBER_LEAVE_CMD).ReadString(20));
-            Zone(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, b.Name);
+            TestServer.Zone0.Expect(NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, b.Name);
             Assert.Null(Grade(b.Name));
             Assert.Equal("0,1,4,2", Db("SELECT string_agg(nType::text, ',' ORDER BY nIndex) FROM guild_history WHERE nNo = ?", no));
         }

@@ -14,13 +14,13 @@ namespace WorldManagerServer.Tests
             Join(a, b);
             foreach (var zone in new[] { TestServer.Zone0, TestServer.Zone1 })
             {
-                Named(zone, NC_LOCAL_PARTY_CREATE_CMD, a.Name);
-                Assert.Equal(b.Name, Named(zone, NC_LOCAL_PARTY_MEMBER_JOIN_CMD, a.Name).ReadString(20));
+                zone.Expect(NC_LOCAL_PARTY_CREATE_CMD, a.Name);
+                Assert.Equal(b.Name, zone.Expect(NC_LOCAL_PARTY_MEMBER_JOIN_CMD, a.Name).ReadString(20));
             }
             Assert.Equal(a.Name, a.Expect(NC_PARTY_ITEM_JOIN_LOOTING_CMD).ReadString(20));
             Members(b, 2);
             Join(b, c);
-            Assert.Equal(c.Name, Named(TestServer.Zone0, NC_LOCAL_PARTY_MEMBER_JOIN_CMD, b.Name).ReadString(20));
+            Assert.Equal(c.Name, TestServer.Zone0.Expect(NC_LOCAL_PARTY_MEMBER_JOIN_CMD, b.Name).ReadString(20));
             Members(c, 3);
             Reply(a, NC_PARTY_JOIN_ACK, c.Name, Response.PARTY_JOIN_SUC);
 
@@ -33,7 +33,7 @@ namespace WorldManagerServer.Tests
             Assert.Equal((ushort)Response.PARTYCHAT_SUC, c.Expect(NC_ACT_PARTYCHAT_ACK).ReadUInt16());
 
             a.Send(NC_PARTY_CHANGEMASTER_REQ, c.Name, 20);
-            Named(TestServer.Zone0, NC_LOCAL_PARTY_CHANGEMASTER_CMD, c.Name);
+            TestServer.Zone0.Expect(NC_LOCAL_PARTY_CHANGEMASTER_CMD, c.Name);
             Reply(b, NC_PARTY_CHANGEMASTER_ACK, c.Name, Response.PARTY_MASTER_SUC);
 
             b.Send(NC_USER_NORMALLOGOUT_CMD, (byte)0);
@@ -45,10 +45,10 @@ namespace WorldManagerServer.Tests
 
             c.Send(NC_PARTY_KICKOFF_REQ, a.Name, 20);
             Reply(a, NC_PARTY_KICKOFF_ACK, a.Name, Response.PARTY_KICK_SUC);
-            Named(TestServer.Zone0, NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, a.Name);
+            TestServer.Zone0.Expect(NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, a.Name);
             b.Send(NC_PARTY_LEAVE_REQ);
             Reply(c, NC_PARTY_LEAVE_ACK, b.Name, Response.PARTY_LEAVE_SUC);
-            Named(TestServer.Zone0, NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, b.Name);
+            TestServer.Zone0.Expect(NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, b.Name);
             c.Expect(NC_PARTY_DISMISS_ACK);
             NoParty(c);
         }
@@ -135,16 +135,6 @@ namespace WorldManagerServer.Tests
         {
             p.Send(NC_ACT_PARTYCHAT_REQ, (byte)0, (byte)1, "x", 1);
             Assert.Equal((ushort)Response.PARTYCHAT_FAIL_NO_PARTY, p.Expect(NC_ACT_PARTYCHAT_ACK).ReadUInt16());
-        }
-
-        private static NetworkMessage Named(Peer zone, NETCOMMAND command, string name)
-        {
-            while (true)
-            {
-                var msg = zone.Expect(command);
-                if (msg.ReadString(20) == name)
-                    return msg;
-            }
         }
     }
 }

@@ -76,6 +76,17 @@ namespace WorldManagerServer.Tests
             return msg;
         }
 
+        /// <summary>
+        /// The next message with this command whose first field is this fixed-width string;
+        /// others with the command are passed over.
+        /// </summary>
+        public NetworkMessage Expect(NETCOMMAND command, string first, int width = 20)
+        {
+            for (var msg = Expect(command); ; msg = Expect(command))
+                if (msg.ReadString(width) == first)
+                    return msg;
+        }
+
         public void ExpectNone(NETCOMMAND command, int waitMs = 500)
         {
             Assert.True(Find(command, waitMs) == null, $"unexpected {command}");
