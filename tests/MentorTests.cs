@@ -121,6 +121,11 @@ namespace WorldManagerServer.Tests
             Ask(late, second.Name);
             Assert.Equal(5965, Code(late));
             second.Peer.ExpectNone(NC_HOLY_PROMISE_SET_UP_CONFIRM_REQ, 200);
+            var fill = "MtFill" + Player.Run + "1";
+            second.Send(NC_HOLY_PROMISE_DEL_DOWN_REQ, fill, 20);
+            var released = second.Expect(NC_HOLY_PROMISE_DEL_DOWN_ACK);
+            Assert.Equal((fill, (ushort)5952), (released.ReadString(20), released.ReadUInt16()));
+            Assert.Null(TestServer.Scalar("SELECT nUpCharNo FROM holy_promise NATURAL JOIN characters WHERE sID = ?", fill));
 
             Ask(late, first.Name);
             first.Expect(NC_HOLY_PROMISE_SET_UP_CONFIRM_REQ);

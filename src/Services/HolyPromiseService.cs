@@ -83,6 +83,7 @@ namespace WorldManagerServer.Services
 
                             if (!character.HolyPromiseMember.Apprentices.Contains (HolyPromiseMembers[reader.GetString (5)]))
                                 character.HolyPromiseMember.Apprentices.Add (HolyPromiseMembers[reader.GetString (5)]);
+                            HolyPromiseMembers[reader.GetString (5)].Master = character.HolyPromiseMember;
                         }
                     }
                 }
