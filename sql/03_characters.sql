@@ -22,13 +22,12 @@ END $$;
 CREATE OR REPLACE FUNCTION p_Char_GetList(_nAccountNo bigint)
 RETURNS TABLE (nCharNo int, nSlot int, sID varchar, nLevel int, nClass int, nGender int, nHair int, nFace int,
     nVoice int, sMapIndx varchar, nFriendPoint int, nPrisonTime int, nTutorialState int, nTutorialStep int,
-    nGuideView int, bShortcutSize bytea, bWindowPos bytea, bKeyMapping bytea, bGameOption bytea)
+    bShortcutSize bytea, bWindowPos bytea)
 LANGUAGE plpgsql AS $$
 #variable_conflict use_column
 BEGIN
     RETURN QUERY SELECT c.nCharNo, c.nSlot, c.sID, c.nLevel, c.nClass, c.nGender, c.nHair, c.nFace, c.nVoice,
-            c.sMapIndx, c.nFriendPoint, c.nPrisonTime, c.nTutorialState, c.nTutorialStep, c.nGuideView,
-            c.bShortcutSize, c.bWindowPos, c.bKeyMapping, c.bGameOption
+            c.sMapIndx, c.nFriendPoint, c.nPrisonTime, c.nTutorialState, c.nTutorialStep, c.bShortcutSize, c.bWindowPos
         FROM characters c WHERE c.nAccountNo = _nAccountNo ORDER BY c.nSlot;
 END $$;
 

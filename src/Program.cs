@@ -7,6 +7,7 @@ using System.Threading;
 using REDLib;
 using REDLib.Collections;
 using REDLib.Debugging;
+using REDLib.Extensions;
 using REDLib.GameObjects.Items;
 using REDLib.KQ;
 using REDLib.Networking.Messages;
@@ -32,7 +33,7 @@ namespace WorldManagerServer
         public static string StartMap { get; private set; }
         public static FastList<FriendPointReward> FriendPointReward { get; private set; }
         public static FastList<KingdomQuest> KingdomQuests { get; private set; }
-        public static string DataFolder { get; private set; }
+        public static FastList<(byte Kind, byte Value, long Cost)> BeautyShop { get; private set; }
 
         /// <summary>
         /// Runs the server until ServerInstance.Stop(); the first argument is the settings file.
@@ -45,14 +46,17 @@ namespace WorldManagerServer
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; ServerInstance.Stop(); };
             using var stopOnTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; ServerInstance.Stop(); });
 
-            DataFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(settingsPath)), ServerInstance.Settings["DataFolder"]);
-            MapInfo = GameData.LoadMaps(Path.Combine(DataFolder, "MapInfo.csv"), out var fields);
+            var dataFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(settingsPath)), ServerInstance.Settings["DataFolder"]);
+            MapInfo = GameData.LoadMaps(Path.Combine(dataFolder, "MapInfo.csv"), out var fields);
             Field = fields;
-            SingleData = GameData.LoadSingleData(Path.Combine(DataFolder, "SingleData.csv"));
-            MsgWorldManager = File.ReadAllLines(Path.Combine(DataFolder, "MsgWorldManager.txt"));
-            FriendPointReward = GameData.LoadFriendPointRewards(Path.Combine(DataFolder, "FriendPointReward.csv"));
-            KingdomQuests = GameData.LoadKingdomQuests(Path.Combine(DataFolder, "KingdomQuest.csv"));
-            var startMaps = GameData.ReadCsv(Path.Combine(DataFolder, "StartMaps.csv")).ToDictionary(row => row[0], row => row[1]);
+            SingleData = GameData.LoadSingleData(Path.Combine(dataFolder, "SingleData.csv"));
+            MsgWorldManager = File.ReadAllLines(Path.Combine(dataFolder, "MsgWorldManager.txt"));
+            FriendPointReward = GameData.LoadFriendPointRewards(Path.Combine(dataFolder, "FriendPointReward.csv"));
+            KingdomQuests = GameData.LoadKingdomQuests(Path.Combine(dataFolder, "KingdomQuest.csv"));
+            // The style kinds stand in the order of the wire's kind byte.
+            BeautyShop = GameData.ReadCsv(Path.Combine(dataFolder, "BeautyShop.csv")).Select(row =>
+                ((byte)Array.IndexOf(new[] { "Gender", "Hair", "Face", "Voice" }, row[0]), byte.Parse(row[1]), long.Parse(row[2]))).ToFastList();
+            var startMaps = GameData.ReadCsv(Path.Combine(dataFolder, "StartMaps.csv")).ToDictionary(row => row[0], row => row[1]);
             StartMap = startMaps["StartMap"];
             TutorialMap = new TutorialMap { MapIndx = startMaps["TutorialMap"] };
 

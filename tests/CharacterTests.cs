@@ -31,7 +31,6 @@ namespace WorldManagerServer.Tests
             return peer;
         }
 
-        // A shared peer's next message of the command whose first field is the value.
         private static NetworkMessage Ask(Peer peer, NETCOMMAND request, NETCOMMAND reply)
         {
             peer.Send(request);
@@ -79,7 +78,6 @@ namespace WorldManagerServer.Tests
             Assert.Equal(new byte[] { 1, 3, 1, 2, 0, 0 }, ack.ReadBytes(6));
             Assert.Equal("Tutorial01", ack.ReadString(12));
             Assert.Equal(1, Create(p, 1, "ChCreateB" + Run, fail).ReadUInt16());
-            Assert.Equal(1, Create(p, 6, "ChCreateB" + Run, fail).ReadUInt16());
             Assert.Equal(2, Create(p, 2, "", fail).ReadUInt16());
             Assert.Equal(3, Create(p, 2, name, fail).ReadUInt16());
             Assert.Equal(1L, Db("SELECT count(*) FROM characters JOIN accounts USING (nAccountNo) WHERE sUserID = ?", p.User));

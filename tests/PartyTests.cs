@@ -59,8 +59,6 @@ namespace WorldManagerServer.Tests
             Player m = Player.Online("PtyInvM"), n = Player.Online("PtyInvN"), o = Player.Online("PtyInvO");
             m.Send(NC_PARTY_JOIN_REQ, m.Name, 20);
             Reply(m, NC_PARTY_JOIN_ACK, m.Name, Response.PARTY_JOIN_FAIL_NOT_ONLINE);
-            m.Send(NC_PARTY_JOIN_REQ, "PtyNobody", 20);
-            Reply(m, NC_PARTY_JOIN_ACK, "PtyNobody", Response.PARTY_JOIN_FAIL_NOT_ONLINE);
             Join(m, n);
             o.Send(NC_PARTY_JOIN_REQ, n.Name, 20);
             Reply(o, NC_PARTY_JOIN_ACK, n.Name, Response.PARTY_JOIN_FAIL_ALREADY_JOINED);

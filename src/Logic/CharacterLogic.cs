@@ -1,8 +1,3 @@
-using System;
-using System.IO;
-using System.Linq;
-using REDLib.Collections;
-using REDLib.Extensions;
 using REDLib.GameObjects.Characters;
 using REDLib.Networking;
 using REDLib.Networking.Messages.Structures.Act;
@@ -10,7 +5,6 @@ using REDLib.Networking.Messages.Structures.Avatar;
 using REDLib.Networking.Messages.Structures.Char;
 using REDLib.Networking.Messages.Structures.Local;
 using REDLib.Networking.Messages.Structures.User;
-using REDLib.Sources;
 using WorldManagerServer.Services;
 
 namespace WorldManagerServer.Logic
@@ -18,13 +12,6 @@ namespace WorldManagerServer.Logic
     internal static class CharacterLogic
     {
         private const int MaxSlots = 6;
-
-        // BeautyShop.csv kinds, in the order of the wire's kind byte.
-        private static readonly string[] StyleKinds = { "Gender", "Hair", "Face", "Voice" };
-        private static FastList<(byte Kind, byte Value, long Cost)> styles;
-
-        private static FastList<(byte Kind, byte Value, long Cost)> Styles => styles ??= GameData.ReadCsv(Path.Combine(Program.DataFolder, "BeautyShop.csv"))
-            .Select(row => ((byte)Array.IndexOf(StyleKinds, row[0]), byte.Parse(row[1]), long.Parse(row[2]))).ToFastList();
 
         internal static void CreateCharacter(Client client, byte slot, string name, byte model, byte hair, byte classLevel, byte charClass)
         {
@@ -180,7 +167,7 @@ namespace WorldManagerServer.Logic
 
         internal static void EnterBeautyShop(WMCharacter character)
         {
-            new PROTO_NC_CHAR_SET_STYLE_GET_INFO_ACK(Styles).Send(character);
+            new PROTO_NC_CHAR_SET_STYLE_GET_INFO_ACK(Program.BeautyShop).Send(character);
         }
 
         /// <summary>
@@ -197,7 +184,7 @@ namespace WorldManagerServer.Logic
                 if (wanted[kind] == current[kind])
                     continue;
 
-                var offer = Styles.Filter(s => s.Kind == kind && s.Value == wanted[kind]);
+                var offer = Program.BeautyShop.Filter(s => s.Kind == kind && s.Value == wanted[kind]);
                 if (offer.Count == 0)
                 {
                     new PROTO_NC_CHAR_SET_STYLE_ACK(1).Send(character);
@@ -236,13 +223,11 @@ namespace WorldManagerServer.Logic
 
         internal static void SaveKeyMapping(WMCharacter character, byte[] data)
         {
-            character.KeyMapping = data;
             CharacterService.SetOption(character, 2, data);
         }
 
         internal static void SaveGameOptions(WMCharacter character, byte[] data)
         {
-            character.GameOption = data;
             CharacterService.SetOption(character, 3, data);
         }
 
@@ -254,8 +239,6 @@ namespace WorldManagerServer.Logic
         {
             character.ShortcutSize = null;
             character.WindowPos = null;
-            character.KeyMapping = null;
-            character.GameOption = null;
             CharacterService.ClearOptions(character);
         }
 

@@ -38,11 +38,8 @@ namespace WorldManagerServer.Services
                             PrisonTime = reader.GetInt32(11),
                             TutorialState = (TutorialState)reader.GetInt32(12),
                             TutorialStep = (byte)reader.GetInt32(13),
-                            GuideView = (byte)reader.GetInt32(14),
-                            ShortcutSize = GetBlock(reader, 15),
-                            WindowPos = GetBlock(reader, 16),
-                            KeyMapping = GetBlock(reader, 17),
-                            GameOption = GetBlock(reader, 18)
+                            ShortcutSize = GetBlock(reader, 14),
+                            WindowPos = GetBlock(reader, 15)
                         });
                     }
                 }
@@ -122,7 +119,6 @@ namespace WorldManagerServer.Services
 
         internal static void SetGuideView(WMCharacter character, byte isViewing)
         {
-            character.GuideView = isViewing;
             using (var sp = new StoredProcedure("p_Char_SetGuideView", Program.ServerInstance.ODBCConnection))
             {
                 sp.AddParameter("nCharNo", character.CharNo).AddParameter("nGuideView", (int)isViewing).AddOutput<int>("nRet");

@@ -31,11 +31,8 @@ namespace REDLib.GameObjects.Characters
         public int PrisonTime { get; set; }
         public TutorialState TutorialState { get; set; }
         public byte TutorialStep { get; set; }
-        public byte GuideView { get; set; }
         public byte[] ShortcutSize { get; set; }
         public byte[] WindowPos { get; set; }
-        public byte[] KeyMapping { get; set; }
-        public byte[] GameOption { get; set; }
 
         public Zone ZoneHandle { get; set; }
         public bool HasLoggedIn { get; set; }

@@ -189,7 +189,6 @@ namespace REDLib.Networking.Messages.Structures.Guild
         public PROTO_NC_GUILD_MEMBER_LIST_ACK(Guild guild, int start, int end) : base(NETCOMMAND.NC_GUILD_MEMBER_LIST_ACK)
         {
             var members = guild.Members.ToArray();
-            end = Math.Min(end, members.Length);
             Write((byte)Math.Max(end - start, 0));
             for (int i = start; i < end; i++)
                 GuildFields.Member(this, members[i]);

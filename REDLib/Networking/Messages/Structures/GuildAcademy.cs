@@ -209,7 +209,6 @@ namespace REDLib.Networking.Messages.Structures.GuildAcademy
         public PROTO_NC_GUILD_ACADEMY_MEMBER_LIST_ACK(GuildAcademy academy, int start, int end) : base(NETCOMMAND.NC_GUILD_ACADEMY_MEMBER_LIST_ACK)
         {
             var members = academy.Members.ToArray();
-            end = Math.Min(end, members.Length);
             Write((byte)Math.Max(end - start, 0));
             for (int i = start; i < end; i++)
                 AcademyFields.Member(this, members[i]);
