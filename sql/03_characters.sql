@@ -87,6 +87,14 @@ BEGIN
     nRet := 0;
 END $$;
 
+CREATE OR REPLACE FUNCTION p_Char_SetLastLogin(_nCharNo bigint, OUT nRet int)
+LANGUAGE plpgsql AS $$
+#variable_conflict use_column
+BEGIN
+    UPDATE characters SET dLastLogin = localtimestamp WHERE characters.nCharNo = _nCharNo;
+    nRet := 0;
+END $$;
+
 CREATE OR REPLACE FUNCTION p_Char_SetGuideView(_nCharNo bigint, _nGuideView bigint, OUT nRet int)
 LANGUAGE plpgsql AS $$
 #variable_conflict use_column

@@ -16,7 +16,9 @@ namespace WorldManagerServer.Tests
 
             b.Send(NC_USER_NORMALLOGOUT_CMD, (byte)0);
             Assert.Equal(b.Name, a.Expect(NC_FRIEND_LOGOUT_CMD).ReadString(20));
+            TestServer.Scalar("UPDATE characters SET dLastLogin = '2000-01-01' WHERE sID = ?", b.Name);
             b.Relogin();
+            Assert.Equal(1L, TestServer.Scalar("SELECT count(*) FROM characters WHERE sID = ? AND dLastLogin > localtimestamp - interval '1 minute'", b.Name));
             var list = b.Expect(NC_FRIEND_LIST_CMD);
             Assert.Equal(1, list.ReadUInt16());
             Entry(list, a.Name);

@@ -111,6 +111,7 @@ namespace WorldManagerServer.Logic
             {
                 CharacterService.OnlineCharacters.Add(character);
                 CharacterService.OnlineCharactersByName[character.Name] = character;
+                CharacterService.SetLastLogin(character);
                 FriendService.GetFriends(character);
                 HolyPromiseService.GetHolyPromises(character);
             }

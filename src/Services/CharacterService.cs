@@ -117,6 +117,15 @@ namespace WorldManagerServer.Services
             }
         }
 
+        internal static void SetLastLogin(WMCharacter character)
+        {
+            using (var sp = new StoredProcedure("p_Char_SetLastLogin", Program.ServerInstance.ODBCConnection))
+            {
+                sp.AddParameter("nCharNo", character.CharNo).AddOutput<int>("nRet");
+                sp.Run();
+            }
+        }
+
         internal static void SetGuideView(WMCharacter character, byte isViewing)
         {
             using (var sp = new StoredProcedure("p_Char_SetGuideView", Program.ServerInstance.ODBCConnection))
