@@ -66,7 +66,9 @@ namespace WorldManagerServer.Tests
             var cancel = s.Expect(NC_GUILD_ACADEMY_MEMBER_CHAT_BAN_CANCEL_CMD);
             Assert.Equal(m.Name + s.Name, cancel.ReadString(20) + cancel.ReadString(20));
             Assert.Equal("0", Member("nChatBanTime", s.Name));
+            s.Send(NC_GUILD_ACADEMY_MEMBER_GUILD_JOIN_ACK, guild, 16, m.Name, 20, true);
             Assert.Equal(6136, Chat(s));
+            Assert.Null(Row("guild_members", "nGrade", s.Name));
 
             m.Send(NC_GUILD_ACADEMY_MEMBER_GUILD_INVITE_REQ, s.Name, 20);
             var invite = m.Expect(NC_GUILD_ACADEMY_MEMBER_GUILD_INVITE_ACK);

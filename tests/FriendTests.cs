@@ -51,6 +51,10 @@ namespace WorldManagerServer.Tests
             SetAck(a.Expect(NC_FRIEND_SET_ACK), a, b.Name, 2369);
             a.Send(NC_FRIEND_SET_REQ, a.Name, 20, b.Name, 20);
             SetAck(a.Expect(NC_FRIEND_SET_ACK), a, b.Name, 2380);
+            // Names in the request and the confirmation are not the sender's own.
+            far.Send(NC_FRIEND_SET_CONFIRM_ACK, b.Name, 20, a.Name, 20, true);
+            far.Send(NC_FRIEND_SET_REQ, a.Name, 20, b.Name, 20);
+            SetAck(far.Expect(NC_FRIEND_SET_ACK), far, b.Name, 2369);
             b.Send(NC_FRIEND_SET_CONFIRM_ACK, b.Name, 20, a.Name, 20, false);
             Assert.Equal(b.Name, a.Expect(NC_FRIEND_REFUSE_CMD).ReadString(20));
             Assert.Equal(0L, Rows(a, b));

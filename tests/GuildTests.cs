@@ -119,9 +119,10 @@ namespace WorldManagerServer.Tests
             var c = Player.Online("GuildMkC", 20);
             var guild = "GMk" + Player.Run;
             Assert.Equal(3266, Make(low, guild));
+            Assert.Equal(3137, Make(a, guild));
+            low.Send(NC_GUILD_MEMBER_JOIN_ACK, guild, 16, true);
             low.Send(NC_GUILD_CHAT_REQ, (byte)0, (byte)2, "Hi", 2);
             Assert.Equal(3372, low.Expect(NC_GUILD_CHAT_ACK).ReadUInt16());
-            Assert.Equal(3137, Make(a, guild));
             Assert.Equal(3225, Make(c, guild));
             Assert.Equal(3228, Make(a, guild + "2"));
             Assert.Equal(1L, Q("SELECT count(*) FROM guilds WHERE sName LIKE ?", guild + "%"));

@@ -62,6 +62,8 @@ namespace WorldManagerServer.Tests
             Join(m, n);
             o.Send(NC_PARTY_JOIN_REQ, n.Name, 20);
             Reply(o, NC_PARTY_JOIN_ACK, n.Name, Response.PARTY_JOIN_FAIL_ALREADY_JOINED);
+            o.Send(NC_PARTY_JOINPROPOSE_ALLOW_ACK, m.Name, 20);
+            NoParty(o);
 
             m.Send(NC_PARTY_JOIN_REQ, o.Name, 20);
             o.Expect(NC_PARTY_JOINPROPOSE_REQ);

@@ -14,11 +14,11 @@ namespace WorldManagerServer.Handlers
         public static void NC_FRIEND_SET_REQ(NetworkMessage msg)
         {
             // Both names are read as 20-byte fields even when unused, keeping the stream position
-            // aligned with the message layout.
+            // aligned with the message layout; the request is the sending client's own.
             var InitiatorName = msg.ReadString(20);
             var TargetName = msg.ReadString(20);
 
-            FriendLogic.Add(InitiatorName, TargetName);
+            FriendLogic.Add(msg.Client.WMCharacter.Name, TargetName);
         }
 
         [MessageHandler(NETCOMMAND.NC_FRIEND_SET_CONFIRM_ACK)]
@@ -28,7 +28,8 @@ namespace WorldManagerServer.Handlers
             var TargetName = msg.ReadString(20);
             var Confirmed = msg.ReadBoolean();
 
-            FriendLogic.Confirm(InitiatorName, TargetName, Confirmed);
+            // The confirming side is the sending client's own character.
+            FriendLogic.Confirm(msg.Client.WMCharacter.Name, TargetName, Confirmed);
         }
 
         [MessageHandler(NETCOMMAND.NC_FRIEND_POINT_REQ)]

@@ -104,13 +104,14 @@ namespace WorldManagerServer.Logic
 
         internal static void Join(WMCharacter character, string guildName, bool isJoin)
         {
+            bool isInvited = character.IsBeingInvitedToGuild;
             character.IsBeingInvitedToGuild = false;
 
-            if (!isJoin)
+            if (!isJoin || !isInvited || character.GuildNo > 0)
                 return;
 
             Guild guild = GuildService.Guilds.Values.FirstOrDefault(g => g.Name == guildName);
-            if (guild == null)
+            if (guild == null || guild.Members.Count >= GUILD_MAX_MEMBERS)
                 return;
 
             GuildMember member = new GuildMember()
@@ -221,6 +222,7 @@ namespace WorldManagerServer.Logic
                 return;
             }
 
+            member.WMCharacter.IsBeingInvitedToGuild = true;
             new PROTO_NC_GUILD_ACADEMY_MEMBER_GUILD_INVITE_ACK(memberName, 6016)
                 .Send(character);
 
@@ -230,7 +232,10 @@ namespace WorldManagerServer.Logic
 
         internal static void Graduate(WMCharacter character, string guildName, string guildMember, bool isJoin)
         {
-            if (!isJoin || !GuildService.GetGuild(guildName, out Guild g))
+            bool isInvited = character.IsBeingInvitedToGuild;
+            character.IsBeingInvitedToGuild = false;
+
+            if (!isJoin || !isInvited || !GuildService.GetGuild(guildName, out Guild g))
                 return;
             GuildMember member = new GuildMember()
             {

@@ -126,11 +126,12 @@ namespace WorldManagerServer.Logic
         }
 
         /// <summary>
-        /// Removes the character and resets the handle to -1 whether or not they were in Joined.
+        /// Removes the character from its own quest and resets the handle to -1; any other handle
+        /// is refused as unknown.
         /// </summary>
         internal static void Cancel(WMCharacter character, int handle)
         {
-            if (!KQEngine.Instances.TryGetValue(handle, out var kq))
+            if (!KQEngine.Instances.TryGetValue(handle, out var kq) || character.KQ != kq)
             {
                 new PROTO_NC_KQ_JOIN_CANCEL_ACK(handle, 2466)
                     .Send(character);

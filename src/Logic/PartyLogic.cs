@@ -63,10 +63,15 @@ namespace WorldManagerServer.Logic
         }
         /// <summary>
         /// Joins the inviter's existing party, or forms a new two-member party when the inviter has
-        /// none. Nothing happens if the inviter is neither in a party nor online.
+        /// none. Nothing happens without a pending invite, or if the inviter is neither in a party
+        /// nor online.
         /// </summary>
         internal static void AcceptInvite(WMCharacter character, string memberName)
         {
+            if (!character.IsBeingInvitedToParty)
+            {
+                return;
+            }
             character.IsBeingInvitedToParty = false;
             // Check if the inviter is in an existing party
             if (PartyService.PartyMembers.TryGetValue(memberName, out PartyMember targetPartyMember))
