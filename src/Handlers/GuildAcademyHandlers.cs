@@ -47,10 +47,10 @@ namespace WorldManagerServer.Handlers
         {
             // The notice length comes from the client and decides how many bytes are read, so the
             // notice must follow the length field directly.
-            var Lenght = msg.ReadUInt16();
-            var Notice = msg.ReadString((int)Lenght);
+            var Length = msg.ReadUInt16();
+            var Notice = msg.ReadString((int)Length);
 
-            GuildLogic.ChangeAcademyNotice(msg.Client.WMCharacter, Lenght, Notice);
+            GuildLogic.ChangeAcademyNotice(msg.Client.WMCharacter, Length, Notice);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_ACADEMY_CHAT_REQ)]

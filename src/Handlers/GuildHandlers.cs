@@ -14,11 +14,11 @@ namespace WorldManagerServer.Handlers
         public static void NC_GUILD_MAKE_REQ(NetworkMessage msg)
         {
             var Name = msg.ReadString(16);
-            var ShortDescrition = msg.ReadString(12);
-            // Only the emblem length is read here; any emblem bytes after it are left unread.
-            var EmblemLength = msg.ReadByte();
+            var Password = msg.ReadString(12);
+            // Only the type byte is read here; any bytes after it are left unread.
+            var Type = msg.ReadByte();
 
-            GuildLogic.Create(msg.Client.WMCharacter, Name, ShortDescrition, EmblemLength);
+            GuildLogic.Create(msg.Client.WMCharacter, Name, Password, Type);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_NAME_REQ)]
@@ -38,10 +38,10 @@ namespace WorldManagerServer.Handlers
         [MessageHandler(NETCOMMAND.NC_GUILD_EMBLEM_SAVE_REQ)]
         public static void NC_GUILD_EMBLEM_SAVE_REQ(NetworkMessage msg)
         {
-            var EmblemLength = msg.ReadByte();
-            var TextureLength = msg.ReadByte();
+            var FileNo = msg.ReadByte();
+            var IconNo = msg.ReadByte();
 
-            GuildLogic.SaveEmblem(msg.Client.WMCharacter, EmblemLength, TextureLength);
+            GuildLogic.SaveEmblem(msg.Client.WMCharacter, FileNo, IconNo);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_MY_GUILD_TOKEN_INFO_REQ)]
@@ -78,10 +78,10 @@ namespace WorldManagerServer.Handlers
         [MessageHandler(NETCOMMAND.NC_GUILD_MEMBER_JOIN_ACK)]
         public static void NC_GUILD_MEMBER_JOIN_ACK(NetworkMessage msg)
         {
-            var Inviter = msg.ReadString(16);
-            var Allow   = msg.ReadBoolean();
+            var GuildName = msg.ReadString(16);
+            var Allow     = msg.ReadBoolean();
 
-            GuildLogic.Join(msg.Client.WMCharacter, Inviter, Allow);
+            GuildLogic.Join(msg.Client.WMCharacter, GuildName, Allow);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_HISTORY_LIST_REQ)]
@@ -96,11 +96,11 @@ namespace WorldManagerServer.Handlers
         public static void NC_GUILD_NOTIFY_REQ(NetworkMessage msg)
         {
             // The client-sent length sets how many bytes the notice read consumes.
-            var Lenght = msg.ReadUInt16();
+            var Length = msg.ReadUInt16();
 
-            var Notice = msg.ReadString((int)Lenght);
+            var Notice = msg.ReadString((int)Length);
 
-            GuildLogic.ChangeNotice(msg.Client.WMCharacter, Lenght, Notice);
+            GuildLogic.ChangeNotice(msg.Client.WMCharacter, Length, Notice);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_CHAT_REQ)]

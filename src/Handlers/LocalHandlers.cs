@@ -17,7 +17,7 @@ namespace WorldManagerServer.Handlers
         {
             var Success = msg.ReadBoolean();
 
-            LoginServerLogic.DidWorldRegsiter(Success);
+            LoginServerLogic.DidWorldRegister(Success);
         }
 
         [MessageHandler(NETCOMMAND.NC_LOCAL_ADDTRANSFER_CMD)]
@@ -31,21 +31,21 @@ namespace WorldManagerServer.Handlers
         [MessageHandler(NETCOMMAND.NC_LOCAL_REGISTERZONE_REQ)]
         public static void NC_LOCAL_REGISTERZONE_REQ(NetworkMessage msg)
         {
-            var Channel = msg.ReadByte();
-            var Hostname = msg.ReadString(16);
-            var Mask = msg.ReadInt32();
+            var Number = msg.ReadByte();
+            var IP = msg.ReadString(16);
+            var Port = msg.ReadInt32();
 
-            ZoneLogic.RegisterZone(msg.Client, Channel, Hostname, Mask);
+            ZoneLogic.RegisterZone(msg.Client, Number, IP, Port);
         }
 
         [MessageHandler(NETCOMMAND.NC_LOCAL_ENDLINK_REQ)]
         public static void NC_LOCAL_ENDLINK_REQ(NetworkMessage Msg)
         {
-            // The session id and token together identify which link to end.
-            var SessionID = Msg.ReadUInt16();
-            var Token     = Msg.ReadString(12);
+            // The instance handle and map index together identify which link to end.
+            var Handle  = Msg.ReadUInt16();
+            var MapIndx = Msg.ReadString(12);
 
-            CharacterLogic.EndLink(SessionID, Token);
+            CharacterLogic.EndLink(Handle, MapIndx);
         }
 
         [MessageHandler(NETCOMMAND.NC_LOCAL_UES_FRIEND_POINT_REQ)]
@@ -69,18 +69,18 @@ namespace WorldManagerServer.Handlers
         public static void NC_LOCAL_MAP_LINK_REQ(NetworkMessage msg)
         {
             var LinkTo = msg.ReadString(20);
-            var Hostname = msg.ReadString(12);
+            var MapIndx = msg.ReadString(12);
 
-            var Port = msg.ReadInt32();
-            var Mask = msg.ReadInt32();
-            var SessionID = msg.ReadInt32();
-            var Channel = msg.ReadByte();
+            var X = msg.ReadInt32();
+            var Y = msg.ReadInt32();
+            var Direction = msg.ReadInt32();
+            var Mode = msg.ReadByte();
 
             // If the target character is not online the link request is dropped with no reply.
             if (!CharacterService.OnlineCharactersByName.TryGetValue(LinkTo, out WMCharacter character))
                 return;
 
-            LinkService.LinkTo(character, Hostname, Port, Mask, SessionID, Channel);
+            LinkService.LinkTo(character, MapIndx, X, Y, Direction, Mode);
         }
 
         [MessageHandler(NETCOMMAND.NC_LOCAL_HOLY_PROMISE_ITEM_BUY_CMD)]

@@ -9,7 +9,7 @@ namespace WorldManagerServer.Logic
         /// <summary>
         /// A failed registration stops the whole server rather than running unregistered.
         /// </summary>
-        internal static void DidWorldRegsiter(bool success)
+        internal static void DidWorldRegister(bool success)
         {
             if (!success)
             {

@@ -810,7 +810,7 @@ namespace WorldManagerServer.Services
         internal static void SendRanking(WMCharacter character, int roundTime)
         {
             FastList<GuildAcademy> guildAcademies = new FastList<GuildAcademy>();
-            FastList<GuildAcademy> colelctionForSend = new FastList<GuildAcademy>();
+            FastList<GuildAcademy> collectionForSend = new FastList<GuildAcademy>();
 
             // A roundTime of 1 reads the top 2 entries fresh from the database. Any other value
             // sends the ranking cached in GuildAcademyEngine.
@@ -829,7 +829,7 @@ namespace WorldManagerServer.Services
                             {
                                 // These academies are display-only stubs holding just rank, guild
                                 // name, master name and points. They are never cached.
-                                colelctionForSend.Add(new GuildAcademy()
+                                collectionForSend.Add(new GuildAcademy()
                                 {
                                         Rank = reader.GetInt32(1),
                                         Guild = new Guild() { Name = reader.GetString(3) },
@@ -841,30 +841,30 @@ namespace WorldManagerServer.Services
                     }
                 }
 
-                guildAcademies.AddRange(colelctionForSend);
+                guildAcademies.AddRange(collectionForSend);
             }
             else
             {
-                colelctionForSend.AddRange(GuildAcademyEngine.Ranking);
+                collectionForSend.AddRange(GuildAcademyEngine.Ranking);
                 guildAcademies.AddRange(GuildAcademyEngine.Ranking);
             }
 
-            int remaining = colelctionForSend.Count;
+            int remaining = collectionForSend.Count;
             byte nFirst = 1;
             while (remaining > 0)
             {
                 // Ranking entries are sent 92 per message.
-                int supply = System.Math.Min(92, colelctionForSend.Count);
-                var seclist = new FastList<GuildAcademy>(colelctionForSend.Take(supply));
+                int supply = System.Math.Min(92, collectionForSend.Count);
+                var seclist = new FastList<GuildAcademy>(collectionForSend.Take(supply));
 
                 new PROTO_NC_GUILD_ACADEMY_GET_RANKING_LIST_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_ACADEMY_GET_RANKING_LIST_ACK, nFirst, GuildAcademyEngine.LastAggregationDate, guildAcademies, seclist).Send(character);
 
-                colelctionForSend.RemoveRange(0, supply);
-                nFirst = (byte)(colelctionForSend.Count > 0 ? 0 : 2);
+                collectionForSend.RemoveRange(0, supply);
+                nFirst = (byte)(collectionForSend.Count > 0 ? 0 : 2);
                 remaining -= supply;
             }
 
-            colelctionForSend.Clear();
+            collectionForSend.Clear();
         }
 
         /// <summary>
