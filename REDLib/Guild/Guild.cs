@@ -137,13 +137,13 @@ namespace REDLib.Guild
 
     public enum GuildMemberGrade : byte
     {
-        Octal0 = 0,
-        Octal1 = 1,
-        Octal2 = 2,
-        Octal3 = 3,
-        Octal4 = 4,
+        VICE = 0,
+        COMMITTEE = 1,
+        OFFICER = 2,
+        EXECUTOR1 = 3,
+        EXECUTOR2 = 4,
         MEMBER = 5,
-        Octal6 = 6,
+        TRAINING = 6,
         MASTER = 7,
     }
 

@@ -118,7 +118,7 @@ namespace WorldManagerServer.Logic
             {
                 CharNo = character.CharNo,
                 JoinDate = DateTime.Now,
-                Grade = GuildMemberGrade.Octal6, //Training = 6
+                Grade = GuildMemberGrade.TRAINING,
                 Name = character.Name,
                 Class = character.Class,
                 Level = character.Level,
@@ -241,7 +241,7 @@ namespace WorldManagerServer.Logic
             {
                 CharNo = character.CharNo,
                 JoinDate = DateTime.Now,
-                Grade = GuildMemberGrade.Octal6,
+                Grade = GuildMemberGrade.TRAINING,
                 Name = character.Name,
                 Class = character.Class,
                 Level = character.Level,
@@ -324,17 +324,17 @@ namespace WorldManagerServer.Logic
                     new PROTO_NC_GUILD_MEMBER_GRADE_CMD(memberName, grade).Broadcast(character.Guild);
                     switch ((GuildMemberGrade) grade)
                     {
-                        case GuildMemberGrade.Octal2:
+                        case GuildMemberGrade.OFFICER:
                             GuildService.AddHistoryEvent(character.Guild, new GuildHistoryEvent(memberName, GuildHistoryEventType.ElevateToOfficer));
                             break;
-                        case GuildMemberGrade.Octal0:
+                        case GuildMemberGrade.VICE:
                             GuildService.AddHistoryEvent(character.Guild, new GuildHistoryEvent(memberName, GuildHistoryEventType.ElevateToVice));
                             break;
-                        case GuildMemberGrade.Octal1:
+                        case GuildMemberGrade.COMMITTEE:
                             GuildService.AddHistoryEvent(character.Guild, new GuildHistoryEvent(memberName, GuildHistoryEventType.ElevateToCommittee));
                             break;
-                        case GuildMemberGrade.Octal4:
-                        case GuildMemberGrade.Octal3:
+                        case GuildMemberGrade.EXECUTOR2:
+                        case GuildMemberGrade.EXECUTOR1:
                             GuildService.AddHistoryEvent(character.Guild, new GuildHistoryEvent(memberName, GuildHistoryEventType.ElevateToExecutor));
                             break;
                     }
