@@ -6,7 +6,7 @@ namespace WorldManagerServer.Engines
     /// <summary>
     /// Runs queued delayed actions once their invoke time is reached.
     /// </summary>
-    public class DelayedActionEngine : REDLib.IEngine
+    public class DelayedActionEngine : IEngine
     {
         public void Main(long Now)
         {

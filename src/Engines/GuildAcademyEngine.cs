@@ -44,10 +44,10 @@ namespace WorldManagerServer.Engines
 			if (DateTime.UtcNow >= LastResetDate.AddDays(7))
             {
 				LastResetDate = DateTime.UtcNow;
-				var _allAcademies = new FastList<GuildAcademy>(GuildService.GuildAcademies.Values);
-				for (var i = _allAcademies.GetUpperBound(); i >= 0; i--)
+				var allAcademies = new FastList<GuildAcademy>(GuildService.GuildAcademies.Values);
+				for (var i = allAcademies.GetUpperBound(); i >= 0; i--)
 				{
-					_allAcademies[i].Points = 0;
+					allAcademies[i].Points = 0;
 				}
 				using (StoredProcedure storedProcedure = new StoredProcedure("usp_GuildAcademy_setRanking", Program.ServerInstance.ODBCConnection))
 				{

@@ -29,10 +29,10 @@ namespace WorldManagerServer.Engines
         public void Main(long now)
         {
 			// Iterating over a snapshot lets Instances change during the loop without breaking it.
-			var _instances = new FastList<KingdomQuestInstance>(Instances.Values);
-            for (var i = 0; i < _instances.Count; i++)
+			var instances = new FastList<KingdomQuestInstance>(Instances.Values);
+            for (var i = 0; i < instances.Count; i++)
             {
-                var kq = _instances[i];
+                var kq = instances[i];
                 // An instance that is ending is skipped, so it is neither started nor rescheduled.
                 if (kq.Status == KQStatus.Ending)
                     continue;
@@ -58,10 +58,7 @@ namespace WorldManagerServer.Engines
                 {
                     kq.Status = KQStatus.Announced;
                     kq.Joined.Clear();
-                    string msg = Program.MsgWorldManager[0].StdFormat(new object[]
-                    {
-                        kq.KQ.Title
-                    });
+                    string msg = Program.MsgWorldManager[0].StdFormat(kq.KQ.Title);
                     new PROTO_NC_KQ_JOINING_ALARM_CMD(kq, (byte)msg.Length, msg).Send(CharacterService.OnlineCharacters.ToArray());
                     InstancesToUpdate.Add(kq);
                 }

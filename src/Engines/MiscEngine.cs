@@ -24,7 +24,7 @@ namespace WorldManagerServer.Engines
                     CharacterLogic.Logout(client.WMCharacter);
                 else
                 {
-                    ZoneService.Zones.RemoveAll(Zone => Zone.Client == client);
+                    ZoneService.Zones.RemoveAll(zone => zone.Client == client);
                 }
             }
             Client.CutClients.Clear();
@@ -43,7 +43,7 @@ namespace WorldManagerServer.Engines
             Client.ForceClosedClients.Clear();
 
             //Ping
-            var pingingClients = new FastList<Client>(PingService.GetClientsToPing().Where(Client => now - Client.Value >= 12000).Select(Client => Client.Key));
+            var pingingClients = new FastList<Client>(PingService.GetClientsToPing().Where(entry => now - entry.Value >= 12000).Select(entry => entry.Key));
             for (int i = pingingClients.GetUpperBound(); i >= 0; i--)
             {
                 var client = pingingClients[i];
@@ -66,7 +66,7 @@ namespace WorldManagerServer.Engines
             }
 
             //Transfers
-            var deadTransfers = new FastList<string>(TransferService.GetTransfers().Where(Transfer => now - Transfer.Value >= 7000).Select(Transfer => Transfer.Key));
+            var deadTransfers = new FastList<string>(TransferService.GetTransfers().Where(entry => now - entry.Value >= 7000).Select(entry => entry.Key));
             for (var i = deadTransfers.UpperBound; i >= 0; i--)
             {
                 TransferService.GetTransfers().Remove(deadTransfers[i]);

@@ -35,10 +35,7 @@ namespace WorldManagerServer.Handlers
         [MessageHandler(NETCOMMAND.NC_FRIEND_POINT_REQ)]
         public static void NC_FRIEND_POINT_REQ(NetworkMessage msg)
         {
-            var ACK = new PROTO_NC_FRIEND_POINT_ACK(
-                msg.Client.WMCharacter.FriendPoints);
-
-            ACK.Send(msg.Client);
+            new PROTO_NC_FRIEND_POINT_ACK(msg.Client.WMCharacter.FriendPoints).Send(msg.Client);
         }
 
         [MessageHandler(NETCOMMAND.NC_FRIEND_DEL_REQ)]

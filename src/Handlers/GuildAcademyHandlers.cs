@@ -19,9 +19,7 @@ namespace WorldManagerServer.Handlers
 
             // The fixed value is passed through to the reply unchanged; its meaning is not shown
             // here.
-            var ACK = new PROTO_NC_GUILD_ACADEMY_MY_GUILD_ACADEMY_INFO_ACK(6584, msg.Client.WMCharacter.GuildAcademy);
-
-            ACK.Send(msg.Client);
+            new PROTO_NC_GUILD_ACADEMY_MY_GUILD_ACADEMY_INFO_ACK(6584, msg.Client.WMCharacter.GuildAcademy).Send(msg.Client);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_ACADEMY_MEMBER_LIST_REQ)]
@@ -48,7 +46,7 @@ namespace WorldManagerServer.Handlers
             // The notice length comes from the client and decides how many bytes are read, so the
             // notice must follow the length field directly.
             var Length = msg.ReadUInt16();
-            var Notice = msg.ReadString((int)Length);
+            var Notice = msg.ReadString(Length);
 
             GuildLogic.ChangeAcademyNotice(msg.Client.WMCharacter, Length, Notice);
         }
@@ -60,7 +58,7 @@ namespace WorldManagerServer.Handlers
             // text width depends on TextLength.
             var DataLength = msg.ReadByte();
             var TextLength = msg.ReadByte();
-            var Text = msg.ReadString((int)TextLength);
+            var Text = msg.ReadString(TextLength);
             // When DataLength is nonzero, all bytes left in the message are taken as data,
             // whatever DataLength says; with zero an empty array is passed.
             var Data = DataLength > 0 ? msg.ReadBytes(msg.RemainingBytes) : new byte[0];

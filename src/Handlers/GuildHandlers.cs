@@ -51,9 +51,7 @@ namespace WorldManagerServer.Handlers
             if (msg.Client.WMCharacter.Guild == null)
                 return;
 
-            var ACK = new PROTO_NC_GUILD_MY_GUILD_TOKEN_INFO_ACK(3137, msg.Client.WMCharacter.Guild);
-
-            ACK.Send(msg.Client);
+            new PROTO_NC_GUILD_MY_GUILD_TOKEN_INFO_ACK(3137, msg.Client.WMCharacter.Guild).Send(msg.Client);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_MY_GUILD_INFO_REQ)]
@@ -62,9 +60,7 @@ namespace WorldManagerServer.Handlers
             if (msg.Client.WMCharacter.Guild == null)
                 return;
 
-            var ACK = new PROTO_NC_GUILD_MY_GUILD_INFO_ACK(3137, msg.Client.WMCharacter.Guild);
-
-            ACK.Send(msg.Client);
+            new PROTO_NC_GUILD_MY_GUILD_INFO_ACK(3137, msg.Client.WMCharacter.Guild).Send(msg.Client);
         }
 
         [MessageHandler(NETCOMMAND.NC_GUILD_MEMBER_INVITE_REQ)]
@@ -98,7 +94,7 @@ namespace WorldManagerServer.Handlers
             // The client-sent length sets how many bytes the notice read consumes.
             var Length = msg.ReadUInt16();
 
-            var Notice = msg.ReadString((int)Length);
+            var Notice = msg.ReadString(Length);
 
             GuildLogic.ChangeNotice(msg.Client.WMCharacter, Length, Notice);
         }
@@ -109,7 +105,7 @@ namespace WorldManagerServer.Handlers
             var DataLength = msg.ReadByte();
             var TextLength = msg.ReadByte();
 
-            var Text = msg.ReadString((int)TextLength);
+            var Text = msg.ReadString(TextLength);
 
             // With nonzero DataLength, every remaining byte becomes data, independent of the
             // declared length.

@@ -97,11 +97,9 @@ namespace WorldManagerServer.Handlers
         {
             var MobID = msg.ReadUInt16();
 
-            var ANNOUNCE = new PROTO_NC_BAT_CLIENT_MOB_KILL_ANNOUNCE_CMD(MobID);
-
             // The announcement goes to a snapshot of every online character, so changes to the
             // list during sending do not affect it.
-            ANNOUNCE.Send(CharacterService.OnlineCharacters.ToArray());
+            new PROTO_NC_BAT_CLIENT_MOB_KILL_ANNOUNCE_CMD(MobID).Send(CharacterService.OnlineCharacters.ToArray());
         }
     }
 }

@@ -20,9 +20,7 @@ namespace WorldManagerServer.Handlers
         [MessageHandler(NETCOMMAND.NC_MISC_GAMETIME_REQ)]
         public static void NC_MISC_GAMETIME_REQ(NetworkMessage msg)
         {
-            var ACK = new PROTO_NC_MISC_GAMETIME_ACK(new DateTimeOffset(DateTime.Now));
-
-            ACK.Send(msg.Client);
+            new PROTO_NC_MISC_GAMETIME_ACK(new DateTimeOffset(DateTime.Now)).Send(msg.Client);
         }
 
         [MessageHandler(NETCOMMAND.NC_MISC_HEARTBEAT_ACK)]

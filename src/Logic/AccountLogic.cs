@@ -12,7 +12,7 @@ namespace WorldManagerServer.Logic
 {
     static class AccountLogic
     {
-        internal static void Login (REDLib.Networking.Client client, string userName, string validateNew)
+        internal static void Login (Client client, string userName, string validateNew)
         {
             if (
                     !TransferService.GetTransfers ().ContainsKey (validateNew) ||

@@ -6,7 +6,7 @@ using REDLib.Party;
 using REDLib.Sources;
 using System.Collections.Generic;
 using WorldManagerServer.Services;
-using Networking = REDLib.Networking;
+using REDLib.Networking.Messages.Structures.Party;
 
 namespace WorldManagerServer.Logic
 {
@@ -21,25 +21,25 @@ namespace WorldManagerServer.Logic
             // Check if character invited himself or invited one who doesn't exist
             if ((character.Name == targetName) || (!CharacterService.OnlineCharactersByName.TryGetValue(targetName,out WMCharacter targetCharacter)))
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(targetName, CharacterClass.Beginner, Response.PARTY_JOIN_FAIL_NOT_ONLINE).Send(character);
+                new PROTO_NC_PARTY_JOIN_ACK(targetName, CharacterClass.Beginner, Response.PARTY_JOIN_FAIL_NOT_ONLINE).Send(character);
                 return;
             }
             // Check if target player is already in a party
             if (PartyService.PartyMembers.ContainsKey(targetName))
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(targetName, CharacterClass.Beginner, Response.PARTY_JOIN_FAIL_ALREADY_JOINED).Send(character);
+                new PROTO_NC_PARTY_JOIN_ACK(targetName, CharacterClass.Beginner, Response.PARTY_JOIN_FAIL_ALREADY_JOINED).Send(character);
                 return;
             }
             // Check if target player has been invited recently
             if (targetCharacter.IsBeingInvitedToParty)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(targetName, CharacterClass.Beginner, Response.PARTY_JOIN_FAIL_OTHER_BUSY).Send(character);
+                new PROTO_NC_PARTY_JOIN_ACK(targetName, CharacterClass.Beginner, Response.PARTY_JOIN_FAIL_OTHER_BUSY).Send(character);
                 return;
             }
             // Set before the proposal goes out so a second inviter gets the busy reply;
             // RejectInvite and AcceptInvite clear it.
             targetCharacter.IsBeingInvitedToParty = true;
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOINPROPOSE_REQ(character.Name).Send(targetCharacter);
+            new PROTO_NC_PARTY_JOINPROPOSE_REQ(character.Name).Send(targetCharacter);
         }
         /// <summary>
         /// Tells the inviter's side that this character declined: the whole party if the inviter
@@ -52,14 +52,14 @@ namespace WorldManagerServer.Logic
             character.IsBeingInvitedToParty = false;
             if (PartyService.PartyMembers.TryGetValue(memberName,out PartyMember targetPartyMember))
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(character.Name, character.Class, Response.PARTY_JOIN_FAIL_OTHER_REJECT).Broadcast(targetPartyMember.Party);
+                new PROTO_NC_PARTY_JOIN_ACK(character.Name, character.Class, Response.PARTY_JOIN_FAIL_OTHER_REJECT).Broadcast(targetPartyMember.Party);
                 return;
             }
             if (!CharacterService.OnlineCharactersByName.TryGetValue(memberName, out WMCharacter memberCharacter))
             {
                 return;
             }
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(character.Name, character.Class, Response.PARTY_JOIN_FAIL_OTHER_REJECT).Send(memberCharacter);
+            new PROTO_NC_PARTY_JOIN_ACK(character.Name, character.Class, Response.PARTY_JOIN_FAIL_OTHER_REJECT).Send(memberCharacter);
         }
         /// <summary>
         /// Joins the inviter's existing party, or forms a new two-member party when the inviter has
@@ -82,9 +82,9 @@ namespace WorldManagerServer.Logic
                 // are built from it.
                 PartyService.GetParty(character);
                 PartyService.OnJoin(character);
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_ITEM_JOIN_LOOTING_CMD(targetPartyMember.Party).Send(character);
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_MEMBER_LIST_CMD(targetPartyMember.Party).Send(character);
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(character.Name, character.Class, Response.PARTY_JOIN_SUC).Broadcast(targetPartyMember.Party);
+                new PROTO_NC_PARTY_ITEM_JOIN_LOOTING_CMD(targetPartyMember.Party).Send(character);
+                new PROTO_NC_PARTY_MEMBER_LIST_CMD(targetPartyMember.Party).Send(character);
+                new PROTO_NC_PARTY_JOIN_ACK(character.Name, character.Class, Response.PARTY_JOIN_SUC).Broadcast(targetPartyMember.Party);
                 return;
             }
             if (!CharacterService.OnlineCharactersByName.TryGetValue(memberName, out WMCharacter memberCharacter))
@@ -104,9 +104,9 @@ namespace WorldManagerServer.Logic
             {
                 return;
             }
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_ITEM_JOIN_LOOTING_CMD(memberPartyMember.Party).Broadcast(memberPartyMember.Party);
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_MEMBER_LIST_CMD(memberPartyMember.Party).Send(inviterPartyMember.WMCharacter);
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_JOIN_ACK(inviterPartyMember.Name, inviterPartyMember.Class, Response.PARTY_JOIN_SUC).Broadcast(memberPartyMember.Party);
+            new PROTO_NC_PARTY_ITEM_JOIN_LOOTING_CMD(memberPartyMember.Party).Broadcast(memberPartyMember.Party);
+            new PROTO_NC_PARTY_MEMBER_LIST_CMD(memberPartyMember.Party).Send(inviterPartyMember.WMCharacter);
+            new PROTO_NC_PARTY_JOIN_ACK(inviterPartyMember.Name, inviterPartyMember.Class, Response.PARTY_JOIN_SUC).Broadcast(memberPartyMember.Party);
         }
         /// <summary>
         /// Removes the character from its party and tells the party and every zone. A party left
@@ -123,7 +123,7 @@ namespace WorldManagerServer.Logic
                 return;
             }
             // Broadcast before removal so the leaving member also receives the leave reply.
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_LEAVE_ACK(partyMember.Name, Response.PARTY_LEAVE_SUC).Broadcast(partyMember.Party);
+            new PROTO_NC_PARTY_LEAVE_ACK(partyMember.Name, Response.PARTY_LEAVE_SUC).Broadcast(partyMember.Party);
             PartyService.OnLeave(character.Name);
             PartyService.PartyMembers.Remove(partyMember.Name);
             partyMember.Party.Members.Remove(partyMember);
@@ -141,7 +141,7 @@ namespace WorldManagerServer.Logic
             // party is dropped from the list.
             if (partyMember.Party.Members.Count <= 1)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_DISMISS_ACK().Broadcast(partyMember.Party);
+                new PROTO_NC_PARTY_DISMISS_ACK().Broadcast(partyMember.Party);
                 // Each remaining member is unlinked from both indexes and from its character, like
                 // the leaver above.
                 partyMember.Party.ToMembers((item) =>
@@ -174,21 +174,21 @@ namespace WorldManagerServer.Logic
         {
             if(character.Party == null)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_FAIL_AUTHORITY).Send(character);
+                new PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_FAIL_AUTHORITY).Send(character);
                 return;
             }
             if(character.Party.Master != character.PartyMember)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_FAIL_AUTHORITY2).Send(character);
+                new PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_FAIL_AUTHORITY2).Send(character);
                 return;
             }
             if (!PartyService.PartyMembers.TryGetValue(memberName, out PartyMember partyMember) || partyMember.Party != character.Party)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_FAIL_EXIST).Send(character);
+                new PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_FAIL_EXIST).Send(character);
                 return;
             }
             // Broadcast before removal so the kicked member also receives the result.
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_SUC).Broadcast(partyMember.Party);
+            new PROTO_NC_PARTY_KICKOFF_ACK(memberName, Response.PARTY_KICK_SUC).Broadcast(partyMember.Party);
             if (partyMember.IsOnline)
             {
                 PartyService.OnLeave(partyMember.WMCharacter.Name);
@@ -204,7 +204,7 @@ namespace WorldManagerServer.Logic
             new PROTO_NC_LOCAL_PARTY_MEMBER_LEAVE_CMD(partyMember.Name).Broadcast(ZoneService.Zones);
             if (partyMember.Party.Members.Count <= 1)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_DISMISS_ACK().Broadcast(partyMember.Party);
+                new PROTO_NC_PARTY_DISMISS_ACK().Broadcast(partyMember.Party);
 
                 partyMember.Party.ToMembers((item) =>
                 {
@@ -236,11 +236,11 @@ namespace WorldManagerServer.Logic
         {
             if(character.Party == null)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_ACT_PARTYCHAT_ACK(Response.PARTYCHAT_FAIL_NO_PARTY).Send(character);
+                new PROTO_NC_ACT_PARTYCHAT_ACK(Response.PARTYCHAT_FAIL_NO_PARTY).Send(character);
                 return;
             }
-            new Networking.Messages.Structures.Party.PROTO_NC_ACT_PARTYCHAT_CMD(character, length, content, itemLinkDataCount, itemContent).Broadcast(character.Party);
-            new Networking.Messages.Structures.Party.PROTO_NC_ACT_PARTYCHAT_ACK(Response.PARTYCHAT_SUC).Send(character);   
+            new PROTO_NC_ACT_PARTYCHAT_CMD(character, length, content, itemLinkDataCount, itemContent).Broadcast(character.Party);
+            new PROTO_NC_ACT_PARTYCHAT_ACK(Response.PARTYCHAT_SUC).Send(character);   
         }
         /// <summary>
         /// Only the current master may hand over leadership, and only to a member of the same
@@ -250,19 +250,19 @@ namespace WorldManagerServer.Logic
         {
             if(character.Party == null || character.Party.Master != character.PartyMember)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_CHANGEMASTER_ACK(newMaster, Response.PARTY_MASTER_FAIL_AUTHORITY).Send(character);
+                new PROTO_NC_PARTY_CHANGEMASTER_ACK(newMaster, Response.PARTY_MASTER_FAIL_AUTHORITY).Send(character);
                 return;
             }
             if (!PartyService.PartyMembers.TryGetValue(newMaster, out PartyMember newMasterPartyMember) || newMasterPartyMember.Party != character.Party)
             {
-                new Networking.Messages.Structures.Party.PROTO_NC_PARTY_CHANGEMASTER_ACK(newMaster, Response.PARTY_MASTER_FAIL_EXIST).Send(character);
+                new PROTO_NC_PARTY_CHANGEMASTER_ACK(newMaster, Response.PARTY_MASTER_FAIL_EXIST).Send(character);
                 return;
             }
             // The master is switched before the zones and party members are told, so their replies
             // see the new master.
             character.Party.Master = newMasterPartyMember;
             new PROTO_NC_LOCAL_PARTY_CHANGEMASTER_CMD(newMasterPartyMember.Name).Broadcast(ZoneService.Zones);
-            new Networking.Messages.Structures.Party.PROTO_NC_PARTY_CHANGEMASTER_ACK(newMaster, Response.PARTY_MASTER_SUC).Broadcast(character.Party);
+            new PROTO_NC_PARTY_CHANGEMASTER_ACK(newMaster, Response.PARTY_MASTER_SUC).Broadcast(character.Party);
         }
 
     }

@@ -854,7 +854,7 @@ namespace WorldManagerServer.Services
             while (remaining > 0)
             {
                 // Ranking entries are sent 92 per message.
-                int supply = System.Math.Min(92, collectionForSend.Count);
+                int supply = Math.Min(92, collectionForSend.Count);
                 var seclist = new FastList<GuildAcademy>(collectionForSend.Take(supply));
 
                 new PROTO_NC_GUILD_ACADEMY_GET_RANKING_LIST_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_ACADEMY_GET_RANKING_LIST_ACK, nFirst, GuildAcademyEngine.LastAggregationDate, guildAcademies, seclist).Send(character);
@@ -884,15 +884,15 @@ namespace WorldManagerServer.Services
             // An empty graduate list still gets one message, so the client always receives a
             // reply.
             if (count == 0)
-                new PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK, guild.GuildAcademy, (byte)nFirst, members).Send(character);
+                new PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK, guild.GuildAcademy, nFirst, members).Send(character);
             else
             {
                 while (count > 0)
                 {
-                    int supply = System.Math.Min(40, count);
+                    int supply = Math.Min(40, count);
                     var seclist = new FastList<GuildAcademyMember>(members.Take(supply));
 
-                    new PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK, guild.GuildAcademy, (byte)nFirst, seclist).Send(character);
+                    new PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK((ushort)GenericHeader.EXT_PROTO_NC_GUILD_ACADEMY_GET_GRADUATE_ACK, guild.GuildAcademy, nFirst, seclist).Send(character);
 
                     members.RemoveRange(0, supply);
                     nFirst = (byte)(members.Count > 0 ? 0 : 2);

@@ -22,7 +22,7 @@ using REDLib.Local;
 namespace WorldManagerServer.Services
 {
     static class HolyPromiseService {
-        internal static REDLib.HolyPromise.HolyPromiseMember Create (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static HolyPromiseMember Create (WMCharacter character) {
             return new HolyPromiseMember () {
                 Name = character.Name,
                 Level = character.Level,
@@ -32,7 +32,7 @@ namespace WorldManagerServer.Services
             };
         }
 
-        internal static void GetHolyPromises (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void GetHolyPromises (WMCharacter character) {
             character.HolyPromiseMember = HolyPromiseMembers[character.Name] ?? Create (character);
 
             using (var sp = new StoredProcedure ("p_HolyPromise_Get", Program.ServerInstance.ODBCConnection)) {
@@ -98,9 +98,7 @@ namespace WorldManagerServer.Services
                     .AddParameter ("nFlags", (byte) 0)
                     .AddOutput<int>("nRet");
 
-                var output = sp.Run ();
-
-                return output.GetOutput<int>("nRet");
+                return sp.Run ().GetOutput<int>("nRet");
             }
         }
 
@@ -122,7 +120,7 @@ namespace WorldManagerServer.Services
             }
         }
 
-        internal static void Login (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void Login (WMCharacter character) {
             if (!HolyPromiseMembers.ContainsKey (character.Name))
                 HolyPromiseMembers.Add (character.Name, character.HolyPromiseMember);
 
@@ -142,8 +140,8 @@ namespace WorldManagerServer.Services
             });
         }
 
-        internal static void Logout (REDLib.GameObjects.Characters.WMCharacter character) {
-            REDLib.HolyPromise.HolyPromiseMember member;
+        internal static void Logout (WMCharacter character) {
+            HolyPromiseMember member;
             if (!HolyPromiseMembers.TryGetValue (character.Name, out member) || !member.IsOnline)
                 return;
 
@@ -155,7 +153,7 @@ namespace WorldManagerServer.Services
             using (var sp = new StoredProcedure ("usp_HolyPromise_setMoney", Program.ServerInstance.ODBCConnection)) {
                 sp.AddParameter ("nCharNo", apprenticeNo)
                 .AddParameter ("nRewardMoney", amount)
-                .AddParameter ("nLevelGap", (int) 10)
+                .AddParameter ("nLevelGap", 10)
                 .AddOutput<int>("nRet");
 
                 sp.Run ();

@@ -25,7 +25,7 @@ using REDLib.Local;
 namespace WorldManagerServer.Services
 {
     static class KQService {
-        internal static REDLib.KQ.KingdomQuestInstance Schedule (REDLib.KQ.KingdomQuest kingdomQuest) {
+        internal static KingdomQuestInstance Schedule (KingdomQuest kingdomQuest) {
             KingdomQuestInstance instance = new KingdomQuestInstance (kingdomQuest) {
                 Handle = KQEngine.Handles.Dequeue(),
                 StartTime = kingdomQuest.StartTime,
@@ -36,9 +36,8 @@ namespace WorldManagerServer.Services
             return instance;
         }
 
-        internal static void Reschedule (REDLib.KQ.KingdomQuestInstance kingdomQuest) {
-            REDLib.KQ.KingdomQuestInstance old;
-            KQEngine.Instances.Remove (kingdomQuest.Handle, out old);
+        internal static void Reschedule (KingdomQuestInstance kingdomQuest) {
+            KQEngine.Instances.Remove (kingdomQuest.Handle, out _);
             kingdomQuest.Joined.ForEach (c => { c.KQ = null; c.KQHandle = -1; });
 
             kingdomQuest.KQ.StartTime = kingdomQuest.KQ.StartTime.AddMinutes (kingdomQuest.KQ.NextStartDelay);
@@ -47,7 +46,7 @@ namespace WorldManagerServer.Services
             KQEngine.Rescheduled.Add (instance);
         }
 
-        internal static void Start (REDLib.KQ.KingdomQuestInstance kingdomQuest) {
+        internal static void Start (KingdomQuestInstance kingdomQuest) {
             if (kingdomQuest.Status != KQStatus.Participation)
                 return;
 
@@ -62,8 +61,8 @@ namespace WorldManagerServer.Services
             DelayedAction.Add (() => { StartKQ (kingdomQuest); }, 10 * 1000);
         }
 
-        private static void StartKQ (REDLib.KQ.KingdomQuestInstance kingdomQuest) {
-            REDLib.World.Map map;
+        private static void StartKQ (KingdomQuestInstance kingdomQuest) {
+            Map map;
             if (!Program.MapInfo.TryGetValue (kingdomQuest.KQ.Map.BaseMap, out map))
                 return;
 

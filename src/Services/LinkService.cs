@@ -17,8 +17,8 @@ using REDLib.Local;
 namespace WorldManagerServer.Services
 {
     static class LinkService {
-        internal static void LinkTo (REDLib.GameObjects.Characters.WMCharacter character, string mapIndx, int x, int y, int d, byte mode) {
-            REDLib.World.Map map;
+        internal static void LinkTo (WMCharacter character, string mapIndx, int x, int y, int d, byte mode) {
+            Map map;
             if (!Program.MapInfo.TryGetValue (mapIndx, out map))
                 return;
 

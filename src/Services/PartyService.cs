@@ -20,14 +20,14 @@ using REDLib.Local;
 namespace WorldManagerServer.Services
 {
     static class PartyService {
-        public static FastList<REDLib.Party.Party> Parties = new FastList<REDLib.Party.Party> ();
-        public static FastDictionary<string, REDLib.Party.PartyMember> PartyMembers = new FastDictionary<string, REDLib.Party.PartyMember>();
+        public static FastList<Party> Parties = new FastList<Party> ();
+        public static FastDictionary<string, PartyMember> PartyMembers = new FastDictionary<string, PartyMember>();
 
         internal static void Create (PartyMember master, PartyMember member) {
             if (master.Party != null || member.Party != null)
                 return;
 
-            REDLib.Party.Party party = new REDLib.Party.Party () {
+            Party party = new Party () {
                 Members = new FastList<PartyMember> () { master, member },
             };
 
@@ -44,7 +44,7 @@ namespace WorldManagerServer.Services
             new PROTO_NC_LOCAL_PARTY_MEMBER_JOIN_CMD (master.Name, member).Broadcast (ZoneService.Zones);
         }
 
-        internal static void Join (REDLib.Party.Party party, string inviter,REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void Join (Party party, string inviter,WMCharacter character) {
             if (character.PartyMember != null)
                 return;
 
@@ -58,7 +58,7 @@ namespace WorldManagerServer.Services
             new PROTO_NC_LOCAL_PARTY_MEMBER_JOIN_CMD (inviter, character.PartyMember).Broadcast (ZoneService.Zones);
         }
 
-        internal static void GetParty (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void GetParty (WMCharacter character) {
             character.Party = null;
             character.PartyMember = null;
 
@@ -69,13 +69,13 @@ namespace WorldManagerServer.Services
             }
         }
 
-        internal static void Assign (PartyMember member, REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void Assign (PartyMember member, WMCharacter character) {
             member.Class = character.Class;
             member.Level = character.Level;
             member.WMCharacter = character;
         }
 
-        internal static void Login (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void Login (WMCharacter character) {
             GetParty (character);
 
             if (character.Party == null)
@@ -87,7 +87,7 @@ namespace WorldManagerServer.Services
             new PROTO_NC_PARTY_LOGININFO_CMD (character.PartyMember).Broadcast (character.Party);
         }
 
-        internal static void Logout (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void Logout (WMCharacter character) {
             PartyMember member;
             if (PartyMembers.TryGetValue (character.Name, out member) && member.IsOnline) {
                 member.WMCharacter = null;
@@ -95,7 +95,7 @@ namespace WorldManagerServer.Services
             }
         }
 
-        internal static void OnJoin (REDLib.GameObjects.Characters.WMCharacter character) {
+        internal static void OnJoin (WMCharacter character) {
             if (character.Friend != null) {
                 character.Friend.IsInParty = true;
                 new PROTO_NC_FRIEND_PARTY_CMD (character.Friend).Broadcast (character.Friends);
@@ -113,10 +113,10 @@ namespace WorldManagerServer.Services
         }
 
         internal static void OnLeave (string name) {
-            REDLib.GameObjects.Characters.Friend friend;
+            Friend friend;
             if (FriendService.Friends.TryGetValue (name, out friend)) {
                 friend.IsInParty = false;
-                new PROTO_NC_FRIEND_PARTY_CMD (friend).Broadcast (new FastList <REDLib.GameObjects.Characters.Friend>(FriendService.Friends.Values)
+                new PROTO_NC_FRIEND_PARTY_CMD (friend).Broadcast (new FastList <Friend>(FriendService.Friends.Values)
                                             .Filter (f => f.IsOnline && f.Character.Friends.Contains (friend)));
             }
 

@@ -15,16 +15,16 @@ using REDLib.Local;
 namespace WorldManagerServer.Services
 {
     static class PingService {
-        private static readonly FastDictionary<REDLib.Networking.Client, long> ActiveClientsToPing = new FastDictionary<REDLib.Networking.Client, long> ();
+        private static readonly FastDictionary<Client, long> ActiveClientsToPing = new FastDictionary<Client, long> ();
 
-        internal static void AddClientToPing (REDLib.Networking.Client Client) {
+        internal static void AddClientToPing (Client Client) {
             if (ActiveClientsToPing.ContainsKey (Client))
                 return;
 
             ActiveClientsToPing.Add (Client, Time.Milliseconds ());
         }
 
-        internal static FastDictionary<REDLib.Networking.Client, long> GetClientsToPing () {
+        internal static FastDictionary<Client, long> GetClientsToPing () {
             return ActiveClientsToPing;
         }
     }

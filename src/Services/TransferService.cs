@@ -27,7 +27,7 @@ namespace WorldManagerServer.Services
             return ActiveTransfers;
         }
 
-        internal static void TransferClientToLogin (REDLib.Networking.Client client) {
+        internal static void TransferClientToLogin (Client client) {
             string encryptedUserName = REDLib.Extensions.StringExtensions.ToMD5 (client.Account.Username);
 
             new PROTO_NC_LOCAL_ADDTRANSFER_CMD (encryptedUserName).SendLocal (Program.ServerInstance.LoginServer);
