@@ -3,6 +3,7 @@ using REDLib.SQL;
 using System.Collections.Generic;
 using System.Linq;
 using WorldManagerServer.Engines;
+using WorldManagerServer.Logic;
 using REDLib.Guild;
 using REDLib.GameObjects.Characters;
 using System;
@@ -479,10 +480,10 @@ namespace WorldManagerServer.Services
             {
                 sp.AddParameter("sName", guildName, 16);
                 sp.AddParameter("sPassword", password, 12);
-                sp.AddParameter("nMaxMembers", 100, -1);
+                sp.AddParameter("nMaxMembers", (int)GuildLogic.GUILD_MAX_MEMBERS, -1);
                 sp.AddParameter("nType", type, -1);
                 sp.AddParameter("nMakerCharNo", character.CharNo, -1);
-                sp.AddParameter("nMakerPay", 50000000L, -1);
+                sp.AddParameter("nMakerPay", GuildLogic.GUILD_CREATE_PAY, -1);
                 sp.AddParameter("nMakerNeedItemID", 65535, -1);
                 sp.AddOutput<int>("nNo", -1);
 
@@ -753,16 +754,16 @@ namespace WorldManagerServer.Services
         {
             var guilds = new FastList<Guild>(GuildService.Guilds.Values);
             int count = guilds.Count;
-            byte nFirst = (byte)(count <= 348 ? 3 : 1);
+            byte nFirst = (byte)(count <= (int)GenericLimits.MAX_GUILD_COUNT_IN_MESSAGE ? 3 : 1);
 
             // Within the 2-minute window a small list gets an empty reply with nFirst only, and a
             // large list gets no reply at all.
-            if (DateTime.Now <= character.LastGuildListView.AddMinutes(2) && count <= 348)
+            if (DateTime.Now <= character.LastGuildListView.AddMinutes(2) && count <= (int)GenericLimits.MAX_GUILD_COUNT_IN_MESSAGE)
             {
                 new PROTO_NC_GUILD_LIST_ACK((ushort)GenericHeader.NC_GUILD_LIST_ACK, nFirst, null, null).Send(character);
                 return;
             }
-            else if (DateTime.Now <= character.LastGuildListView.AddMinutes(2) && count >= 348)
+            else if (DateTime.Now <= character.LastGuildListView.AddMinutes(2) && count >= (int)GenericLimits.MAX_GUILD_COUNT_IN_MESSAGE)
             {
                 return;
             }
